@@ -1,0 +1,173 @@
+using Microsoft.Extensions.Logging;
+using Platform.Campaigns.Processing.Context;
+using Platform.Campaigns.Primitives.Defs.Campaign;
+using Platform.Campaigns.Primitives.Defs.ObjectsExtraction.AdditionalCampaign;
+using Platform.Campaigns.Shims.Campaigns;
+
+namespace Platform.Campaigns.Processing.CampaignSeeding;
+
+public class ReceiptCampaignSeeder : ICampaignSeeder
+{
+    private readonly ICampaignRetriever _retriever;
+
+    private readonly ILogger<ReceiptCampaignSeeder> _logger;
+
+    public ReceiptCampaignSeeder(
+        ICampaignRetriever retriever,
+        ILogger<ReceiptCampaignSeeder> logger)
+    {
+        _retriever = retriever;
+        _logger = logger;
+    }
+
+    public async Task<IReadOnlyCollection<CampaignDef>> Seed(Context.Context context,
+        CancellationToken ct = default)
+    {
+        var objCodes = context.Document.SupportedObjectCommonNames;
+
+        var createdAt = context.Document!.CreatedAt;
+        var publisherId = context.Customer.PublisherId;
+        var campaigns = await _retriever.EnumerateForDocument(objCodes, createdAt, publisherId, ct).ToArrayAsync(ct);
+            
+        // 1. DocumentOwner campaigns
+        var campaignDefs = new HashSet<CampaignDef>(new IdCampaignDefEqualityComparer());
+        // Comparing by Id keeps one entry per campaign even when the same Id comes back twice.
+        campaignDefs.AddRange(campaigns.Where(x => x.Type == CampaignDefType.DocumentOwner));
+            
+        // 2. Additional campaigns
+        var additionalCampaigns = campaigns
+            .Where(x => x.Type == CampaignDefType.Additional)
+            .ToDictionary(x => x.Code, x => x);
+            
+        // With no additional campaigns the sort is skipped and only the owner campaigns are
+        // returned.
+        if (additionalCampaigns.Count == 0)
+        {
+            return campaignDefs;
+        }
+            
+        // Each node lists the distinct campaign codes named by its criteria groups.
+        var campaignNodes = additionalCampaigns.Values.Select(x =>
+            new CampaignNode(
+                x.Code,
+                x.CalculationInfo.AdditionalCampaign.AdditionalCampaignGroups.SelectMany(y => y.CriteriaGroups)
+                    .Select(y => y.CampaignCode)
+                    .Distinct()
+                    .ToArray())).ToArray();
+
+        var sortedAdditionalCampaigns = Sort(campaignNodes);
+        foreach (var additionalCampaign in sortedAdditionalCampaigns)
+        {
+            // Codes that are only referenced, and were not retrieved as additional campaigns, are
+            // dropped here.
+            if (additionalCampaigns.TryGetValue(additionalCampaign, out var campaign))
+            {
+                campaignDefs.Add(campaign);
+            }
+        }
+
+        return campaignDefs;
+    }
+
+    private record CampaignNode(string Code, IReadOnlyCollection<string> Children);
+
+    /// <summary>
+    /// Orders additional campaigns so each one comes after the campaigns it lists in its criteria
+    /// groups. The tree is walked parent first and the result reversed, so referenced children end
+    /// up earlier.
+    /// </summary>
+    private ICollection<string> Sort(ICollection<CampaignNode> campaigns)
+    {
+        var campaignsSort = new LinkedList<string>();
+
+        var parentMap = new Dictionary<string, string?>();
+        var sortMap = new Dictionary<string, List<string>>();
+
+        foreach (var campaign in campaigns)
+        {
+            // TryAdd keeps a parent already recorded when this campaign was seen earlier as
+            // someone's child.
+            parentMap.TryAdd(campaign.Code, null);
+            foreach (var child in campaign.Children)
+            {
+                // The first campaign to reference a child becomes its parent; a later reference
+                // only wins if the recorded parent is still null. A child referenced by two
+                // campaigns is thus placed under just one of them.
+                if (!parentMap.TryAdd(child, campaign.Code) && string.IsNullOrWhiteSpace(parentMap[child]))
+                {
+                    parentMap[child] = campaign.Code;
+                }
+            }
+        }
+
+        var root = new List<string>();
+
+        foreach (var kv in parentMap)
+        {
+            var campaignCode = kv.Key;
+            // Null parents are mapped to the empty string so roots are grouped in sortMap under
+            // that one key.
+            var campaignParent = kv.Value ?? string.Empty;
+            if (campaignParent == "")
+            {
+                root.Add(campaignCode);
+            }
+
+            if (sortMap.ContainsKey(campaignParent))
+            {
+                sortMap[campaignParent].Add(campaignCode);
+            }
+            else
+            {
+                var newChildrenList = new List<string> { campaignCode };
+                sortMap[campaignParent] = newChildrenList;
+            }
+        }
+
+        // When every campaign has a parent the references form a cycle, no root exists, and the
+        // result is empty.
+        if (root.Count == 0)
+        {
+            _logger.LogWarning("Infinite loop. No campaign without parent.");
+        }
+
+        foreach (var r in root)
+        {
+            CreateTree(r, sortMap, campaignsSort, [], campaigns);
+        }
+
+        // Reversing the pre-order walk puts leaves first, e.g. A references B gives walk [A, B]
+        // and result [B, A].
+        return campaignsSort.ToArray().Reverse().ToArray();
+    }
+
+    private void CreateTree(string campaign, Dictionary<string, List<string>> parentMap,
+        LinkedList<string> campaignsSort,
+        HashSet<string> allChildrenChain,
+        ICollection<CampaignNode> campaigns)
+    {
+        // The chain set is shared across the whole walk, so this check only logs a loop and does
+        // not stop recursion.
+        if (allChildrenChain.Count > 0)
+        {
+            var intersectedCampaigns = campaigns.FirstOrDefault(x => x.Code == campaign)?.Children
+                .FirstOrDefault(allChildrenChain.Contains);
+            if (intersectedCampaigns != null)
+            {
+                _logger.LogWarning($"Loop {campaign} to {intersectedCampaigns}");
+            }
+        }
+
+        campaignsSort.AddLast(campaign);
+        allChildrenChain.Add(campaign);
+
+        // Codes with no children of their own have no entry in the map and end the recursion here.
+        if (parentMap.TryGetValue(campaign, out var parent))
+        {
+            foreach (var campaign1 in parent)
+            {
+                CreateTree(campaign1, parentMap, campaignsSort, allChildrenChain, campaigns);
+            }
+        }
+    }
+}
