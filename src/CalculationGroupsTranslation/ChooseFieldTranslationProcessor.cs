@@ -3,7 +3,6 @@ using Platform.Campaigns.Primitives;
 using Platform.Campaigns.Primitives.Calculation;
 using Platform.Campaigns.Primitives.Defs.CalculationGroupsTranslators.ChooseFieldTranslator;
 using Platform.Campaigns.Primitives.Defs.Campaign.Tracks;
-using Platform.Campaigns.Primitives.Extensions;
 
 namespace Platform.Campaigns.Processing.CalculationGroupsTranslation;
 

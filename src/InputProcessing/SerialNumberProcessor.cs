@@ -7,9 +7,9 @@ using Platform.Campaigns.Primitives;
 using Platform.Campaigns.Primitives.Defs.Campaign.Objects.ReceiptItem;
 using Platform.Campaigns.Primitives.Defs.InputProcessors.SerialNumber;
 using Platform.Campaigns.Primitives.Documents.RussianFnsReceipt;
-using Platform.Campaigns.Storage.Cassandra.SerialNumber;
 
 namespace Platform.Campaigns.Processing.InputProcessing;
+using Platform.Campaigns.Storage.Cassandra.SerialNumber;
 
 public class SerialNumberProcessor : InputProcessor<VoidDef, SerialNumberDefFactory>
 {

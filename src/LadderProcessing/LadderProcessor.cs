@@ -3,6 +3,8 @@ using Platform.Campaigns.Primitives;
 
 namespace Platform.Campaigns.Processing.LadderProcessing
 {
+    public interface ILadderProcessor : IConfigurableProcessor;
+
     /// <summary>
     /// Adds no members; it joins the configurable sync processor to ILadderProcessor for def types
     /// that have a parameterless factory.

@@ -6,6 +6,8 @@ using Platform.Campaigns.Primitives.Defs.ObjectsExtraction;
 
 namespace Platform.Campaigns.Processing.ObjectExtraction;
 
+public interface IObjectExtractor : IConfigurableProcessor;
+
 public abstract class ObjectExtractor<TDef, TDefFactory> :
         ConfigurableSyncProcessor<TDef, TDefFactory>
         , IObjectExtractor 

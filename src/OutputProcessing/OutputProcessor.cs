@@ -4,6 +4,8 @@ using Platform.Campaigns.Processing.GeneralProcessing;
 
 namespace Platform.Campaigns.Processing.OutputProcessing;
 
+public interface IOutputProcessor : IConfigurableProcessor;
+
 /// <summary>
 /// Base for rule steps run after a campaign match, configured through a def built by TDefFactory.
 /// </summary>

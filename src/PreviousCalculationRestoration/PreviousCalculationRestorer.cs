@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Options;
 using Platform.Campaigns.Primitives.Defs.Campaign.Tracks;
 using Platform.Campaigns.Processing.GeneralProcessing;
-using Platform.Campaigns.Processing.PreviousCalculationRestoration.GeneralProcessing;
 using Platform.Campaigns.Shims.Tracks;
 
 #endregion

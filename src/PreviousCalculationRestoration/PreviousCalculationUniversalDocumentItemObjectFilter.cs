@@ -1,12 +1,7 @@
 #region
 
-using Platform.Campaigns.Primitives.ControlRegister;
 using Platform.Campaigns.Primitives.Defs.Campaign.Objects.UniversalDocumentItem;
 using Platform.Campaigns.Processing.Context;
-using Platform.Campaigns.Processing.PreviousCalculationRestoration.GeneralProcessing;
-using Platform.Campaigns.Processing.PreviousCalculationRestoration.RelevantItemsFiltering;
-using Platform.Campaigns.Processing.PreviousCalculationRestoration.RelevantItemsFiltering.PositionIndexing;
-using Platform.Campaigns.Processing.PreviousCalculationRestoration.RelevantItemsFiltering.SequenceGrouping;
 
 #endregion
 

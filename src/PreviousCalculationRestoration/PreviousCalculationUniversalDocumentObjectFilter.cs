@@ -1,10 +1,7 @@
 #region
 
-using Platform.Campaigns.Primitives.ControlRegister;
 using Platform.Campaigns.Primitives.Defs.Campaign.Objects.UniversalDocument;
 using Platform.Campaigns.Processing.Context;
-using Platform.Campaigns.Processing.PreviousCalculationRestoration.GeneralProcessing;
-using Platform.Campaigns.Processing.PreviousCalculationRestoration.RelevantItemsFiltering;
 
 #endregion
 

@@ -1,10 +1,10 @@
 using Platform.Campaigns.Primitives;
-using Platform.Campaigns.Primitives.Defs.Events;
-using Platform.Campaigns.Primitives.Defs.Rewards.Voucher;
 using Platform.Campaigns.Processing.Context;
 using Platform.Campaigns.Processing.GeneralProcessing;
 
 namespace Platform.Campaigns.Processing.RewardProcessing.Early;
+
+public interface IEarlyRewardProcessor : IConfigurableProcessor;
 
 /// <summary>
 /// Base for reward steps that run before output processing, configured by TDef built through

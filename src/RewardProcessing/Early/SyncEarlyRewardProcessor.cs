@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 
 namespace Platform.Campaigns.Processing.RewardProcessing.Early;
 
-using Helpers;
 using Campaigns.Primitives;
 
 public abstract class SyncEarlyRewardProcessor<TDef, TDefFactory> : EarlyRewardProcessor<TDef, TDefFactory>

@@ -3,6 +3,8 @@ using Platform.Campaigns.Processing.GeneralProcessing;
 
 namespace Platform.Campaigns.Processing.RewardProcessing.Late;
 
+public interface ILateRewardProcessor : IConfigurableProcessor;
+
 /// <summary>
 /// Base for reward steps that run after output processing.
 /// </summary>
