@@ -16,13 +16,15 @@ public abstract class StagedLadderProcessor<TDef, TDefFactory> : LadderProcessor
 
     public override void Process(Context.Context @in)
     {
+        // ActiveTrack gives a new copy on every read, so it is read once for the whole run.
+        var activeTrack = @in.ActiveTrack;
         // SingleOrDefault throws if the active track has more than one active block.
-        var activeBlock = @in.ActiveTrack?.Blocks.SingleOrDefault(tb => tb.IsActive);
+        var activeBlock = activeTrack?.Blocks.SingleOrDefault(tb => tb.IsActive);
         // With no active block, progress resumes at the stage after the track's last block, or at
         // stage 0 when the track has no blocks at all.
         var currentStageIndex = activeBlock?.CampaignStageIndex
-                                ?? ((@in.ActiveTrack?.Blocks.Any() == true)
-                                    ? @in.ActiveTrack.Blocks.Last().CampaignStageIndex + 1
+                                ?? ((activeTrack?.Blocks.Any() == true)
+                                    ? activeTrack.Blocks.Last().CampaignStageIndex + 1
                                     : 0);
 
         var stages = new RewindableQueue<StageDef>(Def.Stages.OrderBy(s => s.Index));
@@ -30,7 +32,7 @@ public abstract class StagedLadderProcessor<TDef, TDefFactory> : LadderProcessor
         // Past the last stage, the existing track is closed and the ladder restarts from stage 0.
         if (currentStageIndex >= stages.Count)
         {
-            if (@in.ActiveTrack != null) @in.ActiveTrack.IsActive = false;
+            if (activeTrack != null) activeTrack.IsActive = false;
             currentStageIndex = 0;
         }
 
@@ -39,7 +41,7 @@ public abstract class StagedLadderProcessor<TDef, TDefFactory> : LadderProcessor
         stages.SetCurrentTo(stages.Single(s => s.Index == currentStageIndex));
 
         StageDef? currentStage = null;
-        TrackDef? currentTrack = @in.ActiveTrack;
+        TrackDef? currentTrack = activeTrack?.IsActive == true ? activeTrack : null;
         TrackBlockDef? currentBlock = activeBlock;
 
         // The list is reversed so that popping yields increments in their original order, and any
@@ -47,7 +49,7 @@ public abstract class StagedLadderProcessor<TDef, TDefFactory> : LadderProcessor
         var activeIncrements = new Stack<TrackIncrementDef>(@in.Calculation.Increments.ForProgress.Reverse());
         var tracks = new List<TrackDef>();
 
-        if (@in.ActiveTrack != null) tracks.Add(@in.ActiveTrack);
+        if (activeTrack != null) tracks.Add(activeTrack);
 
         var i = 0;
         var isExplodedByOfIncrementMaxCount = false;
