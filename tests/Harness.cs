@@ -2,6 +2,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Platform.Campaigns.Primitives;
 using Platform.Campaigns.Primitives.Defs.Campaign;
+using Platform.Campaigns.Primitives.Defs.Campaign.Tracks;
+using Platform.Campaigns.Primitives.Defs.Rewards.Cashback;
 using Platform.Campaigns.Primitives.Defs.ExternalProcessing;
 using Platform.Campaigns.Primitives.Defs.Ladders;
 using Platform.Campaigns.Primitives.Documents;
@@ -108,4 +110,31 @@ public sealed class Harness
     /// </summary>
     public async Task<ProcessorResultElement> ProcessOne(IDocument document, string customerId = CustomerId,
         params ExternalProcessingUntypedDef[] responses) => Assert.Single(await Process(document, customerId, responses));
+
+    /// <summary>
+    /// Runs a receipt through one campaign with the given input rule.
+    /// </summary>
+    public static async Task<ProcessorResultElement> RunInput(UntypedDef input, ReceiptDocument? receipt = null,
+        Action<Harness>? setup = null)
+    {
+        var harness = new Harness();
+        setup?.Invoke(harness);
+        harness.Campaign(inputs: [input]);
+        return await harness.ProcessOne(receipt ?? Receipt(60));
+    }
+
+    /// <summary>
+    /// Every reason the result gives: the campaign's, the declined objects' and the declined tracks'.
+    /// </summary>
+    public static string[] Reasons(ProcessorResultElement result) =>
+        result.DeclineReasons.Concat(result.DeclinedObjects.SelectMany(d => d.DeclineReasons))
+            .Concat(result.DeclinedTracks.SelectMany(d => d.DeclineReasons)).Distinct().ToArray();
+
+    public static decimal[] Progress(TrackBlockDef block) => block.ForProgressIncrements.Select(i => i.Value).ToArray();
+
+    public static long[] Cashback(TrackBlockDef block) =>
+        block.Rewards.ConstructAllOfType<CashbackDef, CashbackDefFactory>().Select(c => c.Amount).ToArray();
+
+    public static decimal[] TrackProgress(ProcessorResultElement result) =>
+        result.ChangedTracks.SelectMany(t => t.Blocks).SelectMany(Progress).ToArray();
 }

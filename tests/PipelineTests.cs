@@ -11,11 +11,6 @@ namespace Tests;
 
 public class PipelineTests
 {
-    public static decimal[] Progress(TrackBlockDef block) => block.ForProgressIncrements.Select(i => i.Value).ToArray();
-
-    public static long[] Cashback(TrackBlockDef block) =>
-        block.Rewards.ConstructAllOfType<CashbackDef, CashbackDefFactory>().Select(c => c.Amount).ToArray();
-
     [Fact]
     public async Task Receipt_ClimbsTheLadderGrantsCashbackAndIsWritten()
     {
