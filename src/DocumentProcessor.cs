@@ -407,7 +407,7 @@ public class DocumentProcessor
     {
         // Only the first 2000 increments stay live. Every increment after them is declined with
         // "tooManyIncrements", and an empty or short list is left unchanged.
-        foreach (var increment in increments.Skip(2000))
+        foreach (var increment in increments.Skip(2000).ToArray())
         {
             increments.Decline(increment, "tooManyIncrements");
         }

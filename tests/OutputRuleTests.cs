@@ -1,0 +1,246 @@
+using Platform.Campaigns.Primitives;
+using Platform.Campaigns.Primitives.Defs.Campaign;
+using Platform.Campaigns.Primitives.Defs.Ladders;
+using Platform.Campaigns.Primitives.Processing;
+using Stubs.InMemory;
+using static Tests.Harness;
+
+namespace Tests;
+
+public class OutputRuleTests
+{
+    private static readonly UntypedDef[] ProgressAndReward =
+        [Items(), Def("SameAsOtherExtraction", new { Branch = PipelineBranchType.Reward })];
+
+    /// <summary>
+    /// A ladder of one stage with a goal of 10 and a cashback of 10: a receipt of 30 gives three tracks.
+    /// </summary>
+    private static LadderUntypedDef[] Short(string typeName = "AccumulativeLadder") => [Ladder(typeName, stages: [Stage(0, 10, Fixed(10))])];
+
+    private static async Task<ProcessorResultElement> RunOutput(UntypedDef output, long sum = 30, Action<Harness>? setup = null)
+    {
+        var harness = new Harness();
+        setup?.Invoke(harness);
+        harness.Campaign(outputs: [output], ladders: Short());
+        return await harness.ProcessOne(Receipt(sum));
+    }
+
+    [Fact]
+    public async Task DeclineAllIfDocumentIsUsedForOtherPublisher_DeclinesEveryTrack()
+    {
+        var receipt = Receipt(30);
+        var harness = new Harness();
+        harness.Campaign(outputs: [Def("DeclineAllIfDocumentIsUsedForOtherPublisher")], ladders: Short());
+        harness.Store.Data.Tracks.Add(new StoredTrack { PublisherId = Guid.NewGuid(), DocumentIds = [receipt.Id] });
+
+        var result = await harness.ProcessOne(receipt);
+
+        Assert.Empty(result.ChangedTracks);
+        Assert.Equal(["documentIsUsedForOtherPublisher"], Reasons(result));
+        Assert.Equal(3, (await RunOutput(Def("DeclineAllIfDocumentIsUsedForOtherPublisher"))).ChangedTracks.Count);
+    }
+
+    [Fact]
+    public async Task SqueezeTracksIntoOne_MovesEverythingIntoTheFirstTrack()
+    {
+        var result = await RunOutput(Def("SqueezeTracksIntoOne"));
+
+        var track = Assert.Single(result.ChangedTracks);
+        Assert.Equal([30m], Progress(Assert.Single(track.Blocks)));
+        Assert.Equal([10L, 10L, 10L], Cashback(track.Blocks[0]));
+        Assert.Equal(2, result.DeclinedTracks.Count);
+        Assert.Equal(["trackSqueezedIntoOne"], Reasons(result));
+    }
+
+    [Fact]
+    public async Task DeclineTracksWithoutRewardIncrements_KeepsOnlyTracksWithRewardIncrements()
+    {
+        var result = await RunOutput(Def("DeclineTracksWithoutRewardIncrements"));
+        Assert.Empty(result.ChangedTracks);
+        Assert.Equal(["trackHasNoRewardIncrements"], Reasons(result));
+
+        var harness = new Harness();
+        harness.Campaign(objects: ProgressAndReward, translators: [Translate(), Translate(PipelineBranchType.Reward)],
+            outputs: [Def("DeclineTracksWithoutRewardIncrements")]);
+        Assert.Single((await harness.ProcessOne(Receipt(30))).ChangedTracks);
+    }
+
+    [Fact]
+    public async Task MaxRewardForOneBuyerAddress_CountsTheCashbackWrittenForTheAddress()
+    {
+        var harness = new Harness();
+        harness.Campaign(outputs: [Def("MaxRewardForOneBuyerAddress", new { Maximum = 25 })], ladders: Short());
+
+        Assert.Equal(2, (await harness.ProcessOne(Receipt([Item(20)], buyerAddress: "a@b"))).ChangedTracks.Count);
+
+        var second = await harness.ProcessOne(Receipt([Item(20)], buyerAddress: "a@b"));
+        Assert.Empty(second.ChangedTracks);
+        Assert.Equal(["maxRewardForOneBuyerAddressReached"], Reasons(second));
+
+        Assert.Equal(2, (await harness.ProcessOne(Receipt([Item(20)], buyerAddress: "c@d"))).ChangedTracks.Count);
+    }
+
+    [Fact]
+    public async Task MaxTracksForOneDocument_DeclinesTheSurplusFromTheFront()
+    {
+        var result = await RunOutput(Def("MaxTracksForOneDocument", new { Maximum = 1 }));
+
+        Assert.Single(result.ChangedTracks);
+        Assert.Equal(2, result.DeclinedTracks.Count);
+        Assert.Equal(["maxParticipationTimesForOneDocumentReached"], Reasons(result));
+    }
+
+    [Fact]
+    public async Task MaxTracks_CountsStoredTracksAndSendsTheNotice()
+    {
+        var harness = new Harness();
+        harness.Campaign(outputs: [Def("MaxTracks", new { Maximum = 2 })], ladders: Short());
+
+        Assert.Single((await harness.ProcessOne(Receipt(10))).ChangedTracks);
+        Assert.Empty(harness.Store.Data.Events);
+
+        var second = await harness.ProcessOne(Receipt(20));
+        Assert.Single(second.ChangedTracks);
+        Assert.Equal(["maxParticipationTimesReached"], Reasons(second));
+        var notice = harness.Store.Data.Events.First();
+        Assert.Equal(("maxParticipationTimesReached", CustomerId), (notice.Type, notice.CustomerId));
+    }
+
+    [Fact]
+    public async Task MaxTracksForPeriod_CountsTheTracksWrittenInThePeriod()
+    {
+        var harness = new Harness();
+        harness.Campaign(outputs: [Def("MaxTracksForPeriod", new { Value = 2, Period = new { Value = 1, Units = "Day" } })], ladders: Short());
+
+        Assert.Single((await harness.ProcessOne(Receipt(10))).ChangedTracks);
+        var sameDay = await harness.ProcessOne(Receipt(20));
+        Assert.Single(sameDay.ChangedTracks);
+        Assert.Equal(["maxParticipationTimesForPeriodReached"], Reasons(sameDay));
+
+        var nextDay = Receipt(20);
+        Assert.Equal(2, (await harness.ProcessOne(new Platform.Campaigns.Primitives.Documents.RussianFnsReceipt.ReceiptDocument
+        {
+            Id = nextDay.Id, CreatedAt = Date.AddDays(1), Items = nextDay.Items
+        })).ChangedTracks.Count);
+    }
+
+    [Fact]
+    public async Task Arbitrage_DeclinesObjectsAnotherCustomerClaimed()
+    {
+        var harness = new Harness();
+        harness.Campaign(outputs: [Def("Arbitrage")], ladders: Short());
+        var receipt = Receipt(10);
+
+        Assert.Single((await harness.ProcessOne(receipt)).ChangedTracks);
+        Assert.Single((await harness.ProcessOne(receipt)).PreviouslyCalculatedTracks);
+
+        var other = await harness.ProcessOne(receipt, "customer-2");
+        Assert.Empty(other.ChangedTracks);
+        Assert.Equal(["arbitrage"], Reasons(other));
+    }
+
+    [Fact]
+    public async Task MultiplyCashback_ScalesTheCashbackOfMatchingSpecs()
+    {
+        var doubled = await RunOutput(Def("MultiplyCashback", new { Ratio = 2 }), 10);
+        var other = await RunOutput(Def("MultiplyCashback", new { Ratio = 2, RewardSpecTypeNames = new[] { "Other" } }), 10);
+
+        Assert.Equal([20L], Cashback(doubled.ChangedTracks[0].Blocks[0]));
+        Assert.Equal([10L], Cashback(other.ChangedTracks[0].Blocks[0]));
+    }
+
+    [Fact]
+    public async Task MaxTrackCashbackReward_CapsEachTracksCashbackInStageOrder()
+    {
+        var harness = new Harness();
+        harness.Campaign(outputs: [Def("MaxTrackCashbackReward", new { Maximum = 25 })],
+            ladders: [Ladder(stages: [Stage(0, 100, Fixed(10)), Stage(1, 100, Fixed(30))])]);
+
+        var track = Assert.Single((await harness.ProcessOne(Receipt(200))).ChangedTracks);
+
+        Assert.Equal([10L], Cashback(track.Blocks[0]));
+        Assert.Equal([15L], Cashback(track.Blocks[1]));
+    }
+
+    [Fact]
+    public async Task Accept_IsRefusedWhenNotAutomaticAndRecordedWhenItIs()
+    {
+        var refused = await RunOutput(Def("Accept", new { IsAutomaticallyAcceptable = false }), 10);
+        Assert.Empty(refused.ChangedTracks);
+        Assert.Equal(["campaignWasNotAccepted"], refused.DeclineReasons);
+
+        var harness = new Harness();
+        var campaign = harness.Campaign(outputs: [Def("Accept", new { IsAutomaticallyAcceptable = true })], ladders: Short());
+        Assert.Single((await harness.ProcessOne(Receipt(10))).ChangedTracks);
+        Assert.True(harness.Store.Data.Customers.Single().Accepts.ContainsKey(campaign.Id));
+    }
+
+    [Theory]
+    [InlineData("MaxReward", 15, "groupCampaignMaxRewardReached")]
+    [InlineData("MaxNumberOfParticipations", 1, "groupCampaignMaxNumberOfParticipationsReached")]
+    public async Task GroupCampaignLimit_CountsTheChildCampaignsOfOneReceiptAndStoredTracks(string rule, long maximum, string reason)
+    {
+        var group = Guid.NewGuid();
+        var harness = new Harness();
+        var limit = Def(rule, new { GroupCampaignId = group, Maximum = maximum });
+        harness.Campaign("first", outputs: [limit], ladders: Short(), groupCampaignId: group);
+        harness.Campaign("second", outputs: [limit], ladders: Short(), groupCampaignId: group);
+
+        var results = await harness.Process(Receipt(10));
+        Assert.Single(results[0].ChangedTracks);
+        Assert.Empty(results[1].ChangedTracks);
+        Assert.Equal([reason], Reasons(results[1]));
+
+        var later = await harness.Process(Receipt(10));
+        Assert.All(later, r => Assert.Empty(r.ChangedTracks));
+    }
+
+    [Fact]
+    public async Task InstantLadder_ClosesTracksAtOnceAndDeclinesTracksWithoutRewards()
+    {
+        var harness = new Harness();
+        harness.Campaign(objects: ProgressAndReward, translators: [Translate(), Translate(PipelineBranchType.Reward)],
+            ladders: [Ladder("InstantLadder", stages: [Stage(0, 50), Stage(1, 50, Fixed(5))])]);
+
+        var result = await harness.ProcessOne(Receipt(120));
+
+        var track = Assert.Single(result.ChangedTracks);
+        Assert.False(track.IsActive);
+        Assert.All(track.Blocks, b => Assert.False(b.IsActive));
+        Assert.Empty(track.Blocks[0].ForRewardIncrements);
+        Assert.Equal(120m, Math.Round(track.Blocks[1].ForRewardIncrements.Sum(i => i.Value), 2));
+        Assert.Equal([5L], Cashback(track.Blocks[1]));
+        Assert.Equal(["hasNoRewardsForInstantLadder"], Reasons(result));
+        Assert.Null(await harness.Store.GetActiveForCustomerAndCampaign(harness.Store.Data.Campaigns[0].Campaign.Id, "main", PublisherId, CustomerId, default));
+    }
+
+    [Fact]
+    public async Task AdditionalCampaign_IsSeededAfterTheCampaignsItReferencesAndFedByTheirCashback()
+    {
+        var harness = new Harness();
+        var groups = new[] { new AdditionalCampaignGroupDef { IsAccountable = true, CriteriaGroups = [new() { CampaignCode = "owner", TriggerCount = 1 }] } };
+        harness.Campaign("extra", type: CampaignDefType.Additional,
+            objects: [Def("AdditionalCampaignExtraction", new { CampaignCode = "extra", CampaignGroups = groups })],
+            calculationInfo: new() { AdditionalCampaign = new() { AdditionalCampaignGroups = groups } });
+        harness.Campaign("owner", ladders: Short());
+
+        var results = await harness.Process(Receipt(20));
+
+        Assert.Equal(["owner", "extra"], results.Select(r => r.Campaign.Code));
+        Assert.Equal([10m, 10m], TrackProgress(results[1]));
+    }
+
+    [Fact]
+    public async Task Guards_DeclineACampaignOfTooManyGroupsAndIncrementsPastTheLimit()
+    {
+        var groups = new Harness();
+        groups.Campaign();
+        Assert.Equal(["tooManyCampaignObjects"], (await groups.ProcessOne(Receipt([Item(1001, quantity: 1001)]))).DeclineReasons);
+
+        var increments = new Harness();
+        increments.Campaign(translators: [Translate(), Translate(), Translate()], ladders: [Ladder(stages: [Stage(0, 1_000_000)])]);
+        var result = await increments.ProcessOne(Receipt([Item(1000, quantity: 1000)]));
+        Assert.Equal(2000m, TrackProgress(result).Sum());
+        Assert.Equal(["tooManyIncrements"], Reasons(result));
+    }
+}
