@@ -123,4 +123,32 @@ public class PipelineTests
         Assert.Single(third[1].PreviouslyCalculatedTracks);
         Assert.Equal(2, harness.Store.Data.Tracks.Count);
     }
+
+    [Fact]
+    public async Task Reprocessing_DropsEveryKindOfObjectAlreadyCounted()
+    {
+        var harness = new Harness();
+        harness.Campaign("whole", objects: [Def("ReceiptExtraction")], ladders: [Ladder(stages: [Stage(0, 100, Fixed(10)), Stage(1, 100)])]);
+        harness.Campaign("document", objects: [Def("UniversalDocumentExtraction")]);
+        harness.Campaign("items", objects: [Def("UniversalDocumentItemExtraction", new { CampaignCode = "items", FacetGroups = new[] { new { IsAccountable = true } } })]);
+        var groups = new[] { new Platform.Campaigns.Primitives.Defs.Campaign.AdditionalCampaignGroupDef { IsAccountable = true, CriteriaGroups = [new() { CampaignCode = "whole", TriggerCount = 1 }] } };
+        harness.Campaign("extra", type: Platform.Campaigns.Primitives.Defs.Campaign.CampaignDefType.Additional,
+            objects: [Def("AdditionalCampaignExtraction", new { CampaignCode = "extra", CampaignGroups = groups })],
+            calculationInfo: new() { AdditionalCampaign = new() { AdditionalCampaignGroups = groups } },
+            ladders: [Ladder(stages: [Stage(0, 100, Fixed(10))])]);
+        var receipt = Receipt(150);
+        var document = new UniversalDocument { Id = Guid.NewGuid(), CreatedAt = Date, Total = 50, Items = [new UniversalDocumentItem("tea", 1, 1, 50, 50, null, null)] };
+
+        foreach (var (processed, codes) in new (IDocument, string[])[] { (receipt, ["whole", "extra"]), (document, ["document", "items"]) })
+        {
+            var first = await harness.Process(processed);
+            Assert.Equal(codes, first.Select(r => r.Campaign.Code));
+            Assert.All(first, r => Assert.NotEmpty(r.ChangedTracks));
+
+            var again = await harness.Process(processed);
+            Assert.Equal(first.Select(r => r.Campaign.Code), again.Select(r => r.Campaign.Code));
+            Assert.All(again, r => Assert.Empty(r.ChangedTracks));
+            Assert.All(again, r => Assert.NotEmpty(r.PreviouslyCalculatedTracks));
+        }
+    }
 }
