@@ -21,6 +21,7 @@ using Platform.Campaigns.Shims.PublisherSettings;
 using Platform.Campaigns.Shims.Results;
 using Platform.Campaigns.Shims.Retailers;
 using Platform.Campaigns.Shims.Tracks;
+using Platform.Campaigns.Storage.Cassandra.SerialNumber;
 using Platform.Events.Contracts.Event.Create;
 
 namespace Stubs.InMemory;
@@ -43,6 +44,8 @@ public class StoreData
     public List<ArbitrageClaim> ArbitrageClaims { get; init; } = [];
 
     public List<Command> Events { get; init; } = [];
+
+    public List<SerialNumberRecord> SerialNumbers { get; init; } = [];
 }
 
 public class StoredCampaign
@@ -330,7 +333,7 @@ public class InMemoryStore(StoreData data) :
                         CampaignId = result.Campaign.Id,
                         PublisherId = customer.PublisherId,
                         CustomerId = customer.CustomerId,
-                        WrittenAt = At(document.CreatedAt),
+                        WrittenAt = (DateTimeOffset)document.CreatedAt,
                         BuyerAddress = (document as ReceiptDocument)?.BuyerAddress
                     });
                 }
@@ -360,14 +363,14 @@ public class CommandHandler(InMemoryStore store) : IRequestHandler<Command>
 public static class ServiceCollectionExtensions
 {
     /// <summary>
-    /// Registers the store for every Shims interface, with the stand-in lock manager, serial-number
-    /// storage and events handler.
+    /// Registers the store for every Shims interface, with the stand-in lock manager, the serial-number
+    /// storage over the store's list and the events handler.
     /// </summary>
     public static IServiceCollection AddInMemoryStore(this IServiceCollection services, InMemoryStore store)
     {
         services.AddSingleton(store)
             .AddSingleton<ILockManager, InMemoryLockManager>()
-            .AddSingleton<Platform.Campaigns.Storage.Cassandra.SerialNumber.Storage>()
+            .AddSingleton(new Storage(store.Data.SerialNumbers))
             .AddMediatR(c => c.RegisterServicesFromAssemblyContaining<CommandHandler>());
         foreach (var shim in typeof(InMemoryStore).GetInterfaces())
             services.AddSingleton(shim, store);

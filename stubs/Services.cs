@@ -23,26 +23,26 @@ namespace Platform.Events.Contracts.Event.Create
 
 namespace Platform.Campaigns.Storage.Cassandra.SerialNumber
 {
-    /// <summary>
-    /// The serial numbers seen on receipts, kept in memory instead of Cassandra.
-    /// </summary>
-    public class Storage
-    {
-        private readonly List<(string SerialNumber, string Gtin, Guid DocumentId)> _records = [];
+    public record SerialNumberRecord(string SerialNumber, string Gtin, Guid DocumentId);
 
+    /// <summary>
+    /// The serial numbers seen on receipts, kept in the given list instead of Cassandra.
+    /// </summary>
+    public class Storage(List<SerialNumberRecord> records)
+    {
         public Task<(string, string, Guid)?> GetBySerialNumber(string serialNumber, string gtin, DateTime createdAt)
         {
-            lock (_records)
+            lock (records)
             {
-                var index = _records.FindIndex(r => r.SerialNumber == serialNumber && r.Gtin == gtin);
-                return Task.FromResult(index < 0 ? null : ((string, string, Guid)?)_records[index]);
+                var found = records.Find(r => r.SerialNumber == serialNumber && r.Gtin == gtin);
+                return Task.FromResult(found is null ? null : ((string, string, Guid)?)(found.SerialNumber, found.Gtin, found.DocumentId));
             }
         }
 
         public Task Insert(string serialNumber, string gtin, Guid documentId)
         {
-            lock (_records)
-                _records.Add((serialNumber, gtin, documentId));
+            lock (records)
+                records.Add(new SerialNumberRecord(serialNumber, gtin, documentId));
             return Task.CompletedTask;
         }
     }

@@ -27,7 +27,19 @@ public sealed class Harness
 
     private ServiceProvider? _provider;
 
-    public InMemoryStore Store { get; } = new(new StoreData());
+    public InMemoryStore Store { get; private set; } = new(new StoreData());
+
+    /// <summary>
+    /// Saves the store to a file and loads it again, as the example does between two runs.
+    /// </summary>
+    public void Reload()
+    {
+        var path = Path.GetTempFileName();
+        Store.Save(path);
+        Store = InMemoryStore.Load(path);
+        File.Delete(path);
+        _provider = null;
+    }
 
     public static UntypedDef Def(string typeName, object? content = null) =>
         new(typeName, JObject.FromObject(content ?? new { }));
@@ -83,9 +95,10 @@ public sealed class Harness
 
     public static ReceiptDocument Receipt(params long[] itemSums) => Receipt(itemSums.Select((s, i) => Item(s, (uint)i + 1)).ToArray());
 
-    public static ReceiptDocument Receipt(ReceiptDocumentItem[] items, string inn = "7701234567", string? buyerAddress = null) => new()
+    public static ReceiptDocument Receipt(ReceiptDocumentItem[] items, string inn = "7701234567", string? buyerAddress = null,
+        DateTime? createdAt = null) => new()
     {
-        Id = Guid.NewGuid(), RequestId = Guid.NewGuid(), CreatedAt = Date, ScannedAt = Date.AddDays(1), Inn = inn,
+        Id = Guid.NewGuid(), RequestId = Guid.NewGuid(), CreatedAt = createdAt ?? Date, ScannedAt = Date.AddDays(1), Inn = inn,
         TotalSum = items.Sum(i => i.Sum), Items = items, BuyerAddress = buyerAddress, KktRegId = "kkt-1",
         TaxationTypes = [1], RetailName = "shop", RetailerId = PublisherId
     };

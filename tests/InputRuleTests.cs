@@ -214,4 +214,15 @@ public class InputRuleTests
         var second = await harness.ProcessOne(Receipt([Item(60, serialNumber: "s1")]));
         Assert.Equal(["productSerialNumberIsNotUnique"], Reasons(second));
     }
+
+    [Fact]
+    public async Task SerialNumber_IsRememberedByTheStoreBetweenRuns()
+    {
+        var harness = new Harness();
+        harness.Campaign(inputs: [Def("SerialNumber")]);
+        Assert.Empty(Reasons(await harness.ProcessOne(Receipt([Item(60, serialNumber: "SN-1")]))));
+
+        harness.Reload();
+        Assert.Equal(["productSerialNumberIsNotUnique"], Reasons(await harness.ProcessOne(Receipt([Item(60, serialNumber: "SN-1")]))));
+    }
 }

@@ -125,6 +125,19 @@ public class OutputRuleTests
     }
 
     [Fact]
+    public async Task MaxTracksForPeriod_CountsTracksWrittenInTheFirstHoursOfTheDay()
+    {
+        var harness = new Harness();
+        harness.Campaign(outputs: [Def("MaxTracksForPeriod", new { Value = 1, Period = new { Value = 1, Units = "Day" } })], ladders: Short());
+        Assert.Single((await harness.ProcessOne(Receipt([Item(10)], createdAt: new DateTime(2026, 5, 1, 1, 0, 0)))).ChangedTracks);
+
+        harness.Reload();
+        var second = await harness.ProcessOne(Receipt([Item(10)], createdAt: new DateTime(2026, 5, 1, 2, 0, 0)));
+        Assert.Empty(second.ChangedTracks);
+        Assert.Equal(["maxParticipationTimesForPeriodReached"], Reasons(second));
+    }
+
+    [Fact]
     public async Task Arbitrage_DeclinesObjectsAnotherCustomerClaimed()
     {
         var harness = new Harness();
