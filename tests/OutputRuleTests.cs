@@ -1,6 +1,7 @@
 using Platform.Campaigns.Primitives;
 using Platform.Campaigns.Primitives.Defs.Campaign;
 using Platform.Campaigns.Primitives.Defs.Ladders;
+using Platform.Campaigns.Primitives.Documents;
 using Platform.Campaigns.Primitives.Processing;
 using Stubs.InMemory;
 using static Tests.Harness;
@@ -78,6 +79,20 @@ public class OutputRuleTests
         Assert.Equal(["maxRewardForOneBuyerAddressReached"], Reasons(second));
 
         Assert.Equal(2, (await harness.ProcessOne(Receipt([Item(20)], buyerAddress: "c@d"))).ChangedTracks.Count);
+    }
+
+    [Fact]
+    public async Task MaxRewardForOneBuyerAddress_CountsAContinuedTracksEarlierCashbackOnce()
+    {
+        var harness = new Harness();
+        harness.Campaign(outputs: [Def("MaxRewardForOneBuyerAddress", new { Maximum = 80 })],
+            ladders: [Ladder(stages: [Stage(0, 10, Fixed(50)), Stage(1, 100, Fixed(90))])]);
+        Assert.Single((await harness.ProcessOne(Receipt([Item(20)], buyerAddress: "a@b"))).ChangedTracks);
+
+        Assert.Single((await harness.ProcessOne(Receipt([Item(20)], buyerAddress: "a@b"))).ChangedTracks);
+        var over = await harness.ProcessOne(Receipt([Item(70)], buyerAddress: "a@b"));
+        Assert.Empty(over.ChangedTracks);
+        Assert.Equal(["maxRewardForOneBuyerAddressReached"], Reasons(over));
     }
 
     [Fact]
@@ -176,6 +191,19 @@ public class OutputRuleTests
     }
 
     [Fact]
+    public async Task MaxTrackCashbackReward_LeavesANegativeTopUpAsItIs()
+    {
+        var harness = new Harness();
+        harness.Campaign(outputs: [Def("MaxTrackCashbackReward", new { Maximum = 1000 })],
+            ladders: [Ladder(stages: [Stage(0, 100, Fixed(300)), Stage(1, 100, Fixed(100))])]);
+
+        var track = Assert.Single((await harness.ProcessOne(Receipt(200))).ChangedTracks);
+
+        Assert.Equal([300L], Cashback(track.Blocks[0]));
+        Assert.Equal([-200L], Cashback(track.Blocks[1]));
+    }
+
+    [Fact]
     public async Task Accept_IsRefusedWhenNotAutomaticAndRecordedWhenItIs()
     {
         var refused = await RunOutput(Def("Accept", new { IsAutomaticallyAcceptable = false }), 10);
@@ -206,6 +234,25 @@ public class OutputRuleTests
 
         var later = await harness.Process(Receipt(10));
         Assert.All(later, r => Assert.Empty(r.ChangedTracks));
+    }
+
+    [Fact]
+    public async Task GroupCampaignLimit_CountsOnlyWhatACampaignFinallyKeeps()
+    {
+        var group = Guid.NewGuid();
+        var harness = new Harness();
+        var (a, b) = (Guid.NewGuid(), Guid.NewGuid());
+        Facet Of(Guid classId) => new() { Class = new FacetClass { Id = classId } };
+        foreach (var (code, classId) in new[] { ("g-a", a), ("g-b", b) })
+            harness.Campaign(code, objects: [Items(code: code, facetGroups: new { IsAccountable = true, IncludeClassIds = new[] { classId } })],
+                outputs: [Def("MaxReward", new { GroupCampaignId = group, Maximum = 350 }), Def("MaxNumberOfParticipations", new { GroupCampaignId = group, Maximum = 2 })],
+                ladders: [Ladder(stages: [Stage(0, 500, Fixed(100))])], groupCampaignId: group);
+        await harness.Process(Receipt([Item(500, facet: Of(a))]));
+
+        var results = await harness.Process(Receipt([Item(500, 1, facet: Of(a)), Item(500, 2, facet: Of(a)), Item(500, 3, facet: Of(b))]));
+
+        Assert.Equal(["groupCampaignMaxNumberOfParticipationsReached"], Reasons(results[0]));
+        Assert.Equal([100L], Cashback(Assert.Single(results[1].ChangedTracks).Blocks[0]));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using Platform.Campaigns.Primitives.Defs.Campaign.Tracks;
 using Platform.Campaigns.Primitives.Defs.OutputProcessors.MaxRewardForOneBuyerAddress;
 using Platform.Campaigns.Primitives.Documents.RussianFnsReceipt;
 using Platform.Campaigns.Shims.Tracks;
@@ -33,14 +34,18 @@ public class MaxRewardForOneBuyerAddressProcessor
         // The address stays locked while its cashback is counted.
         using var addressLock = await _blocker.TryLock(buyerAddress);
 
+        // The active track is stored already, so only what this calculation adds to it is counted.
+        var active = input.ActiveTrack;
+        long Added(TrackDef track) => new[] { track }.SumCashback() - (track.Id == active?.Id ? new[] { active }.SumCashback() : 0);
+
         var total = await _retriever.SumCashbackForBuyerAddress(input.Campaign.Id, buyerAddress, ct) +
-                    input.Calculation.Tracks.SumCashback();
+                    input.Calculation.Tracks.Sum(Added);
 
         // Tracks are declined from the end until the total is within the maximum.
         while (total > Def.Maximum && input.Calculation.Tracks.Any())
         {
             var track = input.Calculation.Tracks.Last();
-            total -= new[] { track }.SumCashback();
+            total -= Added(track);
             input.Calculation.Tracks.Decline(track, DeclineReason);
             foreach (var declineBlock in track.Blocks)
             {

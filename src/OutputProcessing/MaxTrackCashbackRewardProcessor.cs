@@ -24,6 +24,10 @@ public class MaxTrackCashbackRewardProcessor
             foreach (var reward in block.Rewards.Where(factory.Verify).ToImmutableArray())
             {
                 var cashback = factory.Construct(reward);
+                // A negative top-up is left as it is; the maximum caps the rest.
+                if (cashback.Amount < 0)
+                    continue;
+
                 var allowed = Math.Clamp(left, 0, cashback.Amount);
                 left -= allowed;
                 if (allowed == cashback.Amount)

@@ -24,9 +24,16 @@ public abstract class GroupCampaignRestrictionProcessor<TDefFactory>
         _tracksRetriever = tracksRetriever;
     }
 
-    protected abstract string DeclineReason { get; }
+    /// <summary>
+    /// The measure of each group rule, by the rule's class name.
+    /// </summary>
+    private static readonly Dictionary<string, Func<IEnumerable<TrackDef>, long>> Measures = new()
+    {
+        [nameof(MaxRewardProcessor)] = tracks => tracks.SumCashback(),
+        [nameof(MaxNumberOfParticipationsProcessor)] = tracks => tracks.Count()
+    };
 
-    protected abstract long Measure(IEnumerable<TrackDef> tracks);
+    protected abstract string DeclineReason { get; }
 
     public override async Task ProcessAsync(Context.Context @in, CancellationToken ct = default)
     {
@@ -41,22 +48,29 @@ public abstract class GroupCampaignRestrictionProcessor<TDefFactory>
         }
 
         var groupCode = Def.GroupCampaignId.ToString();
+        var campaignKey = $"{@in.Campaign.Code}/{groupCode}";
         var property = GetType().Name;
-        var kept = progress.GetGroupProgress(@in.Campaign.Code, property);
-        var otherCampaigns = progress.GetGroupProgress(groupCode, property) - kept;
+        var measure = Measures[property];
 
-        // The active track is stored already and is a part of this calculation too.
-        var storedMeasure = Measure(stored) - (@in.ActiveTrack is { } active ? Measure([active]) : 0);
+        // The active track is stored already and is a part of this calculation too, so the
+        // campaign adds only what it holds beyond the active track as it was loaded.
+        var active = @in.ActiveTrack is { } track ? new[] { track } : [];
+        long Added(Func<IEnumerable<TrackDef>, long> of) => of(@in.Calculation.Tracks) - of(active);
 
-        if (storedMeasure + otherCampaigns + Measure(@in.Calculation.Tracks) > Def.Maximum)
+        var otherCampaigns = progress.GetGroupProgress(groupCode, property) - progress.GetGroupProgress(campaignKey, property);
+        if (measure(stored) + otherCampaigns + Added(measure) > Def.Maximum)
         {
             new DeclineAllTracks(@in, DeclineReason).Decline();
         }
 
-        // Each pass replaces what this campaign added to the group's running total.
-        var change = Measure(@in.Calculation.Tracks) - kept;
-        progress.UpdateGroupProgress(@in.Campaign.Code, property, change);
-        progress.UpdateGroupProgress(groupCode, property, change);
+        // What the campaign keeps after this rule replaces what it added to the group's running
+        // totals before, for every measure, so that a later rule's declines are taken back too.
+        foreach (var (name, of) in Measures)
+        {
+            var change = Added(of) - progress.GetGroupProgress(campaignKey, name);
+            progress.UpdateGroupProgress(campaignKey, name, change);
+            progress.UpdateGroupProgress(groupCode, name, change);
+        }
     }
 }
 
@@ -64,14 +78,10 @@ public class MaxRewardProcessor(ICampaignRetriever campaignRetriever, ITracksRet
     : GroupCampaignRestrictionProcessor<MaxRewardDefFactory>(campaignRetriever, tracksRetriever)
 {
     protected override string DeclineReason => "groupCampaignMaxRewardReached";
-
-    protected override long Measure(IEnumerable<TrackDef> tracks) => tracks.SumCashback();
 }
 
 public class MaxNumberOfParticipationsProcessor(ICampaignRetriever campaignRetriever, ITracksRetriever tracksRetriever)
     : GroupCampaignRestrictionProcessor<MaxNumberOfParticipationsDefFactory>(campaignRetriever, tracksRetriever)
 {
     protected override string DeclineReason => "groupCampaignMaxNumberOfParticipationsReached";
-
-    protected override long Measure(IEnumerable<TrackDef> tracks) => tracks.Count();
 }
