@@ -178,6 +178,19 @@ public class OutputRuleTests
     }
 
     [Fact]
+    public async Task MultiplyCashback_LeavesTheRewardsAContinuedTrackHeld()
+    {
+        var harness = new Harness();
+        harness.Campaign(outputs: [Def("MultiplyCashback", new { Ratio = 1.5m })],
+            ladders: [Ladder(stages: [Stage(0, 1000, Fixed(100)), Stage(1, 2000)])]);
+        var first = Assert.Single((await harness.ProcessOne(Receipt(1500))).ChangedTracks);
+        Assert.Equal([150L], Cashback(first.Blocks[0]));
+
+        var track = Assert.Single((await harness.ProcessOne(Receipt(200))).ChangedTracks);
+        Assert.Equal([150L], Cashback(track.Blocks[0]));
+    }
+
+    [Fact]
     public async Task MaxTrackCashbackReward_CapsEachTracksCashbackInStageOrder()
     {
         var harness = new Harness();

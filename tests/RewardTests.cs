@@ -41,6 +41,20 @@ public class RewardTests
     }
 
     [Fact]
+    public async Task BacktrackingPercentCashback_CountsTheRewardOfAMultiItemGroupOnce()
+    {
+        var harness = new Harness();
+        harness.Campaign(objects: [Items(facetGroups: [new { IsAccountable = true }, new { IsAccountable = true }]), ProgressAndReward[1]],
+            translators: [Translate(field: "Quantity"), Translate(PipelineBranchType.Reward)],
+            ladders: [Ladder(stages: [Stage(0, 2, Def("BacktrackingPercentCashback", new { Percent = 0.1m, Currency = "RUB" }))])]);
+
+        var block = Assert.Single(Assert.Single((await harness.ProcessOne(Receipt(300, 900))).ChangedTracks).Blocks);
+
+        Assert.Equal(1200m, block.ForRewardIncrements.Sum(i => i.Value));
+        Assert.Equal([120L], Cashback(block));
+    }
+
+    [Fact]
     public async Task PercentOfCheapestPositionCashback_GrantsThePercentOfTheCheapestUnit()
     {
         var harness = new Harness();

@@ -170,10 +170,12 @@ public abstract class StagedLadderProcessor<TDef, TDefFactory> : LadderProcessor
                 @in.Calculation.Increments.ForReward.AddRange(actualIncrements);
             }
             
-            // The proportional copies replace the originals. The group is removed from the
+            // The proportional copies replace the originals, which are taken off the list of every
+            // source object so that each is apportioned once. The group is removed from the
             // dictionary so that only the unmatched increments reach the fallback below.
             @in.Calculation.Increments.ForReward.RemoveRange(includedIncrements);
-            includedIncrements.Clear();
+            var apportioned = includedIncrements.ToHashSet();
+            foreach (var listed in dictionary.Values) listed.RemoveAll(apportioned.Contains);
             dictionary.Remove(group.Key);
         }
 

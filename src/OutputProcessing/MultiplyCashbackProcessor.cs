@@ -10,14 +10,16 @@ using Platform.Campaigns.Primitives.Defs.Rewards.Cashback;
 namespace Platform.Campaigns.Processing.OutputProcessing;
 
 /// <summary>
-/// Scales cashback rewards by the configured ratio, optionally only in blocks whose reward specs
-/// match the listed type names.
+/// Scales the cashback rewards that this calculation grants by the configured ratio, optionally
+/// only in blocks whose reward specs match the listed type names.
 /// </summary>
 public class MultiplyCashbackProcessor : SyncOutputProcessor<MultiplyCashbackDef, MultiplyCashbackDefFactory>
 {
     public override void Process(Context.Context input)
     {
         var typeNames = this.Def.RewardSpecTypeNames ?? Array.Empty<string>();
+        // The rewards the active track held when it was loaded were scaled when they were granted.
+        var held = input.ActiveTrack?.Blocks.SelectMany(b => b.Rewards).ToHashSet() ?? new HashSet<UntypedDef>();
 
         // Materialised first because the loop below edits the reward collections it reads from.
         var cashbacks = input.Calculation.Tracks
@@ -25,7 +27,7 @@ public class MultiplyCashbackProcessor : SyncOutputProcessor<MultiplyCashbackDef
             .Where(b => !typeNames.Any() || b.RewardSpecs.Any(rs => typeNames.Contains(rs.TypeName)))
             .SelectMany(t => t.Rewards, 
                 (b, r) => (block: b, reward: r))
-            .Where(t => Singleton<CashbackDefFactory>.Instance.Verify(t.reward))
+            .Where(t => !held.Contains(t.reward) && Singleton<CashbackDefFactory>.Instance.Verify(t.reward))
             .Select(t => (t.block, t.reward, cb: Singleton<CashbackDefFactory>.Instance.Construct(t.reward)))
             .ToImmutableArray();
 
