@@ -1,3 +1,4 @@
+using Platform.Campaigns.Primitives;
 using Platform.Campaigns.Primitives.Documents.Universal;
 using Platform.Campaigns.Shims.Customers;
 using static Tests.Harness;
@@ -99,6 +100,11 @@ public class InputRuleTests
 
         Assert.Equal([10m], TrackProgress(result));
         Assert.Equal(["maxConsiderableTotalQuantityReached"], Reasons(result));
+
+        // A cap on the reward branch leaves the progress groups alone.
+        var rewardCap = await RunInput(Def("MaxConsiderableTotalQuantity", new { Maximum = 0, Branch = PipelineBranchType.Reward }), Receipt(10));
+        Assert.Equal([10m], TrackProgress(rewardCap));
+        Assert.Empty(Reasons(rewardCap));
     }
 
     [Fact]

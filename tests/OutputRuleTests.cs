@@ -291,15 +291,22 @@ public class OutputRuleTests
     public async Task AdditionalCampaign_IsSeededAfterTheCampaignsItReferencesAndFedByTheirCashback()
     {
         var harness = new Harness();
-        var groups = new[] { new AdditionalCampaignGroupDef { IsAccountable = true, CriteriaGroups = [new() { CampaignCode = "owner", TriggerCount = 1 }] } };
-        harness.Campaign("extra", type: CampaignDefType.Additional,
-            objects: [Def("AdditionalCampaignExtraction", new { CampaignCode = "extra", CampaignGroups = groups })],
-            calculationInfo: new() { AdditionalCampaign = new() { AdditionalCampaignGroups = groups } });
+        void Additional(string code, params string[] references)
+        {
+            var groups = new[] { new AdditionalCampaignGroupDef { IsAccountable = true, CriteriaGroups = references.Select(r => new AdditionalCampaignCriteriaGroupDef { CampaignCode = r, TriggerCount = 1 }).ToArray() } };
+            harness.Campaign(code, type: CampaignDefType.Additional,
+                objects: [Def("AdditionalCampaignExtraction", new { CampaignCode = code, CampaignGroups = groups })], ladders: Short(),
+                calculationInfo: new() { AdditionalCampaign = new() { AdditionalCampaignGroups = groups } });
+        }
+        // "a" is met first and lists "extra", which "c" lists too.
+        Additional("a", "extra", "c");
+        Additional("c", "extra");
+        Additional("extra", "owner");
         harness.Campaign("owner", ladders: Short());
 
         var results = await harness.Process(Receipt(20));
 
-        Assert.Equal(["owner", "extra"], results.Select(r => r.Campaign.Code));
+        Assert.Equal(["owner", "extra", "c", "a"], results.Select(r => r.Campaign.Code));
         Assert.Equal([10m, 10m], TrackProgress(results[1]));
     }
 

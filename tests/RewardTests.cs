@@ -20,6 +20,15 @@ public class RewardTests
 
         Assert.Equal([10L], Cashback(track.Blocks[0]));
         Assert.Equal([20L], Cashback(track.Blocks[1]));
+
+        // Cashback paid earlier on a block of another spec counts toward the fixed total.
+        var mixed = new Harness();
+        mixed.Campaign(objects: ProgressAndReward, translators: BothTranslated,
+            ladders: [Ladder(stages: [Stage(0, 1000, Def("BacktrackingPercentCashback", new { Percent = 0.05m, Currency = "RUB" })), Stage(1, 1000, Fixed(80))])]);
+        await mixed.ProcessOne(Receipt(1000));
+        var topped = Assert.Single((await mixed.ProcessOne(Receipt(1000))).ChangedTracks);
+        Assert.Equal([50L], Cashback(topped.Blocks[0]));
+        Assert.Equal([30L], Cashback(topped.Blocks[1]));
     }
 
     [Fact]

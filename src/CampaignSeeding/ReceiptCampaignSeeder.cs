@@ -73,7 +73,7 @@ public class ReceiptCampaignSeeder : ICampaignSeeder
 
     /// <summary>
     /// Orders additional campaigns so each one comes after the campaigns it lists in its criteria
-    /// groups. The tree is walked parent first and the result reversed, so referenced children end
+    /// groups. Each root is walked parent first and the result reversed, so referenced children end
     /// up earlier.
     /// </summary>
     private ICollection<string> Sort(ICollection<CampaignNode> campaigns)
@@ -91,8 +91,8 @@ public class ReceiptCampaignSeeder : ICampaignSeeder
             foreach (var child in campaign.Children)
             {
                 // The first campaign to reference a child becomes its parent; a later reference
-                // only wins if the recorded parent is still null. A child referenced by two
-                // campaigns is thus placed under just one of them.
+                // only wins if the recorded parent is still null. The recorded parent only
+                // tells roots apart; the walk follows every reference.
                 if (!parentMap.TryAdd(child, campaign.Code) && string.IsNullOrWhiteSpace(parentMap[child]))
                 {
                     parentMap[child] = campaign.Code;
@@ -146,8 +146,8 @@ public class ReceiptCampaignSeeder : ICampaignSeeder
         HashSet<string> allChildrenChain,
         ICollection<CampaignNode> campaigns)
     {
-        // The chain set is shared across the whole walk, so this check only logs a loop and does
-        // not stop recursion.
+        // The chain holds the campaigns on the path from the root to this one; a child already on
+        // it closes a loop, which is logged here and not walked again below.
         if (allChildrenChain.Count > 0)
         {
             var intersectedCampaigns = campaigns.FirstOrDefault(x => x.Code == campaign)?.Children
@@ -158,16 +158,21 @@ public class ReceiptCampaignSeeder : ICampaignSeeder
             }
         }
 
+        // A campaign listed by several others is walked under each of them and moved to the end
+        // every time, so it ends up after all of them and the reversed result puts it first.
+        campaignsSort.Remove(campaign);
         campaignsSort.AddLast(campaign);
         allChildrenChain.Add(campaign);
 
-        // Codes with no children of their own have no entry in the map and end the recursion here.
-        if (parentMap.TryGetValue(campaign, out var parent))
+        // Codes with no children of their own end the recursion here.
+        foreach (var campaign1 in campaigns.FirstOrDefault(x => x.Code == campaign)?.Children ?? [])
         {
-            foreach (var campaign1 in parent)
+            if (!allChildrenChain.Contains(campaign1))
             {
                 CreateTree(campaign1, parentMap, campaignsSort, allChildrenChain, campaigns);
             }
         }
+
+        allChildrenChain.Remove(campaign);
     }
 }

@@ -55,9 +55,11 @@ namespace Platform.Campaigns.Processing.InputProcessing
             }
             else
             {
-                // With no quantity left, every group in the calculation is declined, including
-                // groups outside the configured branch.
-                @in.Calculation.Groups.DeclineAll(new[] { "maxConsiderableTotalQuantityReached" });
+                // With no quantity left, every group of the configured branch is declined.
+                foreach (var group in currentGroups)
+                {
+                    @in.Calculation.Groups.Decline(group, "maxConsiderableTotalQuantityReached");
+                }
             }
         }
     }

@@ -44,6 +44,8 @@ namespace Platform.Campaigns.Processing.InputProcessing
                                           .Where(group => group.Units
                                                               .Any(unit
                                                                        => ReceiptItemDefFactory.Instance
+                                                                                               .Verify(unit.SourceObject)
+                                                                          && ReceiptItemDefFactory.Instance
                                                                                                .Construct(unit.SourceObject)
                                                                                                .PaymentType.HasValue
                                                                           && !_acceptablePaymentTypes.Contains(

@@ -36,12 +36,12 @@ namespace Platform.Campaigns.Processing.PreviousCalculationRestoration
 				.Select(gu => (GetPosition(Singleton<TDefFactory>.Instance.Construct(gu.u.SourceObject)), gu.u, gu.g, true, gu.g.Branch))
 				.ToImmutableArray();
 
-			// Previous units are constructed without a Verify check, so Construct must handle
-			// every source object found in earlier blocks.
+			// Only previous units of this filter's object kind are constructed.
 			var decrementalEntries = @in.PreviousCalculations
 				.SelectMany(t => t.Blocks)
 				.EnumerateAllUnitGroups()
 				.SelectMany(g => g.Units, (g, u) => (g, u))
+				.Where(gu => Singleton<TDefFactory>.Instance.Verify(gu.u.SourceObject))
 				.Select(gu => (gu, Singleton<TDefFactory>.Instance.Construct(gu.u.SourceObject)))
 				.Where(gu => SelectRelevant(gu.Item2, @in))
 				.Select(gu => (GetPosition(gu.Item2), gu.gu.u, gu.gu.g, false, gu.gu.g.Branch))

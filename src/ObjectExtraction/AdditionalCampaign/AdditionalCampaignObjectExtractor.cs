@@ -48,11 +48,13 @@ public class AdditionalCampaignObjectExtractor
             foreach (var additionalCompaign in Def.CampaignGroups)
             {
                 // A campaign group is satisfied only if every criteria group's campaign has at
-                // least TriggerCount unused rewards left. Validity is checked before anything is
-                // popped, so a group never takes rewards partially.
+                // least the TriggerCounts of all its criteria groups in unused rewards left.
+                // Validity is checked before anything is popped, so a group never takes rewards
+                // partially.
                 var isValid = additionalCompaign.CriteriaGroups.All(criteriaGroup =>
                     campaignsToRewards.ContainsKey(criteriaGroup.CampaignCode) &&
-                    campaignsToRewards[criteriaGroup.CampaignCode].Item1.Count >= criteriaGroup.TriggerCount);
+                    campaignsToRewards[criteriaGroup.CampaignCode].Item1.Count >= additionalCompaign.CriteriaGroups
+                        .Where(x => x.CampaignCode == criteriaGroup.CampaignCode).Sum(x => x.TriggerCount));
 
                 // All() is true for an empty list, so the count check keeps a group with no
                 // criteria from making a unit on every pass, which would never end the loop.

@@ -41,12 +41,13 @@ public sealed class AdditionalCampaignObjectFilter : IPreviousCalculationObjectF
             return Task.CompletedTask;
         }
 
-        // Only previous units whose def points at the current document count. Units from other
+        // Only previous additional-campaign units whose def points at the current document count. Units from other
         // documents never cancel current groups.
         var previousCalculationUnits = @in.PreviousCalculations
             .SelectMany(t => t.Blocks)
             .EnumerateAllUnitGroups()
             .SelectMany(g => g.Units, (g, u) => (g, u))
+            .Where(gu => AdditionalCampaignDefFactory.Instance.Verify(gu.u.SourceObject))
             .Select(gu => (gu, def: AdditionalCampaignDefFactory.Instance.Construct(gu.u.SourceObject)))
             .Where(gu => gu.def.DocumentId == @in.Document.Id)
             .Select(gu => new PreviousCalculationUnit(

@@ -24,7 +24,8 @@ public class BacktrackingFixedCashbackProcessor :
                 .Where(b => b.RewardSpecs.Any(rs => Factory.Verify(rs)))
                 .ToImmutableArray();
 
-            var trackPaidRewards = blocks
+            // Cashback already paid on any block of the track counts, with or without this spec.
+            var trackPaidRewards = track.Blocks
                 .SelectMany(b => b.Rewards, (b, r) => (b, r))
                 .Where(t => Singleton<CashbackDefFactory>.Instance.Verify(t.r))
                 .ToImmutableArray();
