@@ -190,30 +190,21 @@ public class OutputRuleTests
         Assert.Equal([150L], Cashback(track.Blocks[0]));
     }
 
-    [Fact]
-    public async Task MaxTrackCashbackReward_CapsEachTracksCashbackInStageOrder()
+    [Theory]
+    [InlineData(25, 10, 30, 10, 15)]
+    // A negative top-up is left as it is.
+    [InlineData(1000, 300, 100, 300, -200)]
+    public async Task MaxTrackCashbackReward_CapsEachTracksCashbackInStageOrderAndLeavesANegativeTopUp(
+        long maximum, long firstStage, long secondStage, long firstCashback, long secondCashback)
     {
         var harness = new Harness();
-        harness.Campaign(outputs: [Def("MaxTrackCashbackReward", new { Maximum = 25 })],
-            ladders: [Ladder(stages: [Stage(0, 100, Fixed(10)), Stage(1, 100, Fixed(30))])]);
+        harness.Campaign(outputs: [Def("MaxTrackCashbackReward", new { Maximum = maximum })],
+            ladders: [Ladder(stages: [Stage(0, 100, Fixed(firstStage)), Stage(1, 100, Fixed(secondStage))])]);
 
         var track = Assert.Single((await harness.ProcessOne(Receipt(200))).ChangedTracks);
 
-        Assert.Equal([10L], Cashback(track.Blocks[0]));
-        Assert.Equal([15L], Cashback(track.Blocks[1]));
-    }
-
-    [Fact]
-    public async Task MaxTrackCashbackReward_LeavesANegativeTopUpAsItIs()
-    {
-        var harness = new Harness();
-        harness.Campaign(outputs: [Def("MaxTrackCashbackReward", new { Maximum = 1000 })],
-            ladders: [Ladder(stages: [Stage(0, 100, Fixed(300)), Stage(1, 100, Fixed(100))])]);
-
-        var track = Assert.Single((await harness.ProcessOne(Receipt(200))).ChangedTracks);
-
-        Assert.Equal([300L], Cashback(track.Blocks[0]));
-        Assert.Equal([-200L], Cashback(track.Blocks[1]));
+        Assert.Equal([firstCashback], Cashback(track.Blocks[0]));
+        Assert.Equal([secondCashback], Cashback(track.Blocks[1]));
     }
 
     [Fact]

@@ -41,8 +41,8 @@ public sealed class AdditionalCampaignObjectFilter : IPreviousCalculationObjectF
             return Task.CompletedTask;
         }
 
-        // Only previous additional-campaign units whose def points at the current document count. Units from other
-        // documents never cancel current groups.
+        // Only previous additional-campaign units whose def points at the current document count.
+        // Units from other documents never cancel current groups.
         var previousCalculationUnits = @in.PreviousCalculations
             .SelectMany(t => t.Blocks)
             .EnumerateAllUnitGroups()
