@@ -25,7 +25,7 @@ public class ReceiptCampaignSeeder : ICampaignSeeder
     {
         var objCodes = context.Document.SupportedObjectCommonNames;
 
-        var createdAt = context.Document!.CreatedAt;
+        var createdAt = context.Document.CreatedAt;
         var publisherId = context.Customer.PublisherId;
         var campaigns = await _retriever.EnumerateForDocument(objCodes, createdAt, publisherId, ct).ToArrayAsync(ct);
             

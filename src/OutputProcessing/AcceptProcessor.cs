@@ -33,7 +33,7 @@ public class AcceptProcessor : OutputProcessor<AcceptDef, AcceptDefFactory>
                 @in.Campaign.Id,
                 @in.Customer.PublisherId,
                 @in.Customer.CustomerId,
-                (DateTimeOffset)@in.Document.CreatedAt,
+                @in.Document.CreatedAt,
                 ct))
         {
             // Акцепт уже есть.
@@ -57,7 +57,7 @@ public class AcceptProcessor : OutputProcessor<AcceptDef, AcceptDefFactory>
             @in.Campaign.Id,
             @in.Customer.PublisherId,
             @in.Customer.CustomerId,
-            (DateTimeOffset)@in.Document.CreatedAt,
+            @in.Document.CreatedAt,
             ct);
 
         // A failed automatic accept is declined exactly as if the campaign were not acceptable.

@@ -225,6 +225,6 @@ public class AdditionalCampaignObjectExtractor
         return new TrackInfo(isReceiptObject, receiptitemAndUndocitem, rewards);
     }
 
-    private new record TrackInfo(bool IsReceiptObject, IReadOnlyCollection<uint> Positions,
+    private record TrackInfo(bool IsReceiptObject, IReadOnlyCollection<uint> Positions,
         IReadOnlyCollection<CashbackDef> Rewards);
 }

@@ -17,7 +17,7 @@ public class UniversalDocumentItemObjectExtractor : ObjectExtractor<UniversalDoc
         var items = new List<Primitives.Documents.Universal.Items.UniversalDocumentItem>(
             document.Items
                 .ToList()
-                .SelectMany<Primitives.Documents.Universal.Items.UniversalDocumentItem, Primitives.Documents.Universal.Items.UniversalDocumentItem>(ri =>
+                .SelectMany(ri =>
                 {
                     var expectedQuantityCount = (ri.Quantity % decimal.One == decimal.Zero)
                         ? (int)ri.Quantity
