@@ -41,9 +41,6 @@ public class Context
         
         //the receipt results list and bag are shared with the originating context
         ReceiptProcessedResults = other.ReceiptProcessedResults;
-        // ReceiptProcessedResults and ReceiptBag are get-only with initializers, so assigning them
-        // here compiles only through a backing-field mechanism not shown; the comment above states
-        // the sharing intent.
         ReceiptBag = other.ReceiptBag;
     }
 
