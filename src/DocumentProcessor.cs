@@ -122,7 +122,7 @@ public class DocumentProcessor
     {
         foreach (var possibleCampaign in possibleCampaigns)
         {
-            var result = await ProcessPossibleCampaigns(initialContext, possibleCampaign, ct);
+            var result = await ProcessPossibleCampaign(initialContext, possibleCampaign, ct);
 
             if (result is null) continue;
 
@@ -142,7 +142,7 @@ public class DocumentProcessor
     /// result.
     /// </summary>
     private async Task<ProcessorResultElement?>
-        ProcessPossibleCampaigns
+        ProcessPossibleCampaign
             (Context.Context initialContext, CampaignDef possibleCampaign,
              CancellationToken                          ct)
     {

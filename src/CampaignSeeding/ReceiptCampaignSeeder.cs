@@ -141,7 +141,7 @@ public class ReceiptCampaignSeeder : ICampaignSeeder
         return campaignsSort.ToArray().Reverse().ToArray();
     }
 
-    private void CreateTree(string campaign, Dictionary<string, List<string>> parentMap,
+    private void CreateTree(string campaign, Dictionary<string, List<string>> sortMap,
         LinkedList<string> campaignsSort,
         HashSet<string> allChildrenChain,
         ICollection<CampaignNode> campaigns)
@@ -150,11 +150,11 @@ public class ReceiptCampaignSeeder : ICampaignSeeder
         // it closes a loop, which is logged here and not walked again below.
         if (allChildrenChain.Count > 0)
         {
-            var intersectedCampaigns = campaigns.FirstOrDefault(x => x.Code == campaign)?.Children
+            var intersectedCampaign = campaigns.FirstOrDefault(x => x.Code == campaign)?.Children
                 .FirstOrDefault(allChildrenChain.Contains);
-            if (intersectedCampaigns != null)
+            if (intersectedCampaign != null)
             {
-                _logger.LogWarning($"Loop {campaign} to {intersectedCampaigns}");
+                _logger.LogWarning($"Loop {campaign} to {intersectedCampaign}");
             }
         }
 
@@ -165,11 +165,11 @@ public class ReceiptCampaignSeeder : ICampaignSeeder
         allChildrenChain.Add(campaign);
 
         // Codes with no children of their own end the recursion here.
-        foreach (var campaign1 in campaigns.FirstOrDefault(x => x.Code == campaign)?.Children ?? [])
+        foreach (var child in campaigns.FirstOrDefault(x => x.Code == campaign)?.Children ?? [])
         {
-            if (!allChildrenChain.Contains(campaign1))
+            if (!allChildrenChain.Contains(child))
             {
-                CreateTree(campaign1, parentMap, campaignsSort, allChildrenChain, campaigns);
+                CreateTree(child, sortMap, campaignsSort, allChildrenChain, campaigns);
             }
         }
 

@@ -24,8 +24,8 @@ internal static class ProcessorExtensions
         // times, and TryConfigure runs on the same instance each time, while the caller is
         // enumerating.
         foreach (var processor in processors)
-        foreach (var unt in untyped)
-            if (processor.TryConfigure(unt))
+        foreach (var def in untyped)
+            if (processor.TryConfigure(def))
                 yield return processor;
     }
 

@@ -41,8 +41,8 @@ public class SerialNumberProcessor : InputProcessor<VoidDef, SerialNumberDefFact
             return;
         }
 
-        var units = @in.Calculation.Groups.ToImmutableArray();
-        foreach (var group in units)
+        var groups = @in.Calculation.Groups.ToImmutableArray();
+        foreach (var group in groups)
         {
             var serialNumbers = group.Units.Select(unit =>
                 {
@@ -53,7 +53,7 @@ public class SerialNumberProcessor : InputProcessor<VoidDef, SerialNumberDefFact
                 .Where(item => !string.IsNullOrWhiteSpace(item.SerialNumber)).ToArray();
             // The match uses the raw GTIN from the item, not the trimmed one stored, so both sides
             // must come from the same form.
-            if (serialNumbers.Any(item => serialNumbersResult.Any(x => x.serialNumber == item.Item1 && x.gtin == item.Item2 && x.HasDuplicate)))
+            if (serialNumbers.Any(item => serialNumbersResult.Any(x => x.serialNumber == item.SerialNumber && x.gtin == item.Gtin && x.HasDuplicate)))
             {
                 @in.Calculation.Groups.Decline(group, DeclineReason);
             }

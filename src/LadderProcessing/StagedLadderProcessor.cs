@@ -52,14 +52,14 @@ public abstract class StagedLadderProcessor<TDef, TDefFactory> : LadderProcessor
         if (activeTrack != null) tracks.Add(activeTrack);
 
         var i = 0;
-        var isExplodedByOfIncrementMaxCount = false;
+        var isMaxIncrementCountExceeded = false;
 
-        while (activeIncrements.TryPop(out var ac))
+        while (activeIncrements.TryPop(out var increment))
         {
             // Guard against an infinite loop
             if (i >= MaxIncrementCount)
             {
-                isExplodedByOfIncrementMaxCount = true;
+                isMaxIncrementCountExceeded = true;
                 break;
             }
 
@@ -89,19 +89,19 @@ public abstract class StagedLadderProcessor<TDef, TDefFactory> : LadderProcessor
                 currentTrack.Blocks.Add(currentBlock);
             }
 
-            var (isEnqueued, action) = TryEnqueueIncrementToBlock(@in, ac, currentBlock.ForProgressIncrements,
+            var (isEnqueued, overflow) = TryEnqueueIncrementToBlock(@in, increment, currentBlock.ForProgressIncrements,
                 currentStage.ProgressGoal);
 
-            if (action != null)
+            if (overflow != null)
             {
-                @in.Calculation.Increments.ForProgress.Add(action);
+                @in.Calculation.Increments.ForProgress.Add(overflow);
                 // The overflow beyond the goal is processed next, so it lands in the following
                 // stage's block.
-                activeIncrements.Push(action);
+                activeIncrements.Push(overflow);
             }
 
             // The increment has already been trimmed to exactly fill the goal when it overflowed.
-            currentBlock.ForProgressIncrements.Add(ac);
+            currentBlock.ForProgressIncrements.Add(increment);
 
             if (isEnqueued)
             {
@@ -123,7 +123,7 @@ public abstract class StagedLadderProcessor<TDef, TDefFactory> : LadderProcessor
             i++;
         }
 
-        if (isExplodedByOfIncrementMaxCount)
+        if (isMaxIncrementCountExceeded)
         {
             @in.Campaign.Decline("tooManyIncrements");
             // Both lists are declined in full, because exceeding the limit voids the whole batch.
@@ -133,15 +133,15 @@ public abstract class StagedLadderProcessor<TDef, TDefFactory> : LadderProcessor
             return;
         }
 
-        var dictionary = SelectSourceObjectsDictionaryByIncrements(@in.Calculation.Increments.ForReward);
+        var rewardIncrementsBySourceObject = SelectSourceObjectsDictionaryByIncrements(@in.Calculation.Increments.ForReward);
 
         foreach (var group in tracks
                      .SelectMany(b => b.Blocks)
                      .SelectMany(b => b.ForProgressIncrements.Select(i => (b, i)))
-                     .SelectMany(i => i.i.Group.Units.Select(u => (blockTrack: i.b, increment: i.i, unit: u)))
+                     .SelectMany(i => i.i.Group.Units.Select(u => (block: i.b, increment: i.i, unit: u)))
                      .GroupBy(u => u.unit.SourceObject)
                      .ToDictionary(t => t.Key, t => t
-                         .GroupBy(i => i.blockTrack, (b, i) => (block: b,
+                         .GroupBy(i => i.block, (b, i) => (block: b,
                              increments: i.Select(s => s.increment).ToList(),
                              sum: i.Sum(s => s.increment.Value)))))
         {
@@ -155,7 +155,7 @@ public abstract class StagedLadderProcessor<TDef, TDefFactory> : LadderProcessor
                 .ToImmutableDictionary(b => b.block, b => b.sum / blockSum);
 
             // Source objects with no accountable reward increments get no shares.
-            if (!dictionary.TryGetValue(group.Key, out var includedIncrements)) continue;
+            if (!rewardIncrementsBySourceObject.TryGetValue(group.Key, out var includedIncrements)) continue;
 
             foreach (var (block, _, _) in group.Value)
             {
@@ -175,8 +175,8 @@ public abstract class StagedLadderProcessor<TDef, TDefFactory> : LadderProcessor
             // dictionary so that only the unmatched increments reach the fallback below.
             @in.Calculation.Increments.ForReward.RemoveRange(includedIncrements);
             var apportioned = includedIncrements.ToHashSet();
-            foreach (var listed in dictionary.Values) listed.RemoveAll(apportioned.Contains);
-            dictionary.Remove(group.Key);
+            foreach (var listed in rewardIncrementsBySourceObject.Values) listed.RemoveAll(apportioned.Contains);
+            rewardIncrementsBySourceObject.Remove(group.Key);
         }
 
 
@@ -202,7 +202,7 @@ public abstract class StagedLadderProcessor<TDef, TDefFactory> : LadderProcessor
 
 
         // add lost incs to last track
-        if (dictionary.Any())
+        if (rewardIncrementsBySourceObject.Any())
         {
             // Leftover reward increments go to the highest-index completed block that has rewards.
             var block = tracks
@@ -237,14 +237,14 @@ public abstract class StagedLadderProcessor<TDef, TDefFactory> : LadderProcessor
                     .Last();
             }
 
-            block.ForRewardIncrements.AddRange(dictionary.SelectMany(i => i.Value));
+            block.ForRewardIncrements.AddRange(rewardIncrementsBySourceObject.SelectMany(i => i.Value));
         }
 
         @in.Calculation.Tracks.AddRange(tracks);
         @in.Calculation.TrackBlocks.AddRange(tracks.SelectMany(t => t.Blocks));
     }
 
-    private static (bool isEnqueued, TrackIncrementDef? action) TryEnqueueIncrementToBlock(Context.Context context,
+    private static (bool isEnqueued, TrackIncrementDef? overflow) TryEnqueueIncrementToBlock(Context.Context context,
         TrackIncrementDef increment, IList<TrackIncrementDef> blockIncrements, decimal goal)
     {
         // A non-positive goal is rejected, because it would make every increment overflow and
@@ -280,7 +280,7 @@ public abstract class StagedLadderProcessor<TDef, TDefFactory> : LadderProcessor
         // under each of their source objects.
         return increments
             .SelectMany(x => x.SourceUnits, (increment, unit) => (increment, unit))
-            .Where(x => x.Item2.IsAccountable)
+            .Where(x => x.unit.IsAccountable)
             .GroupBy(u => u.unit.SourceObject)
             .Select(t => new KeyValuePair<UntypedDef, List<TrackIncrementDef>>(t.Key,
                 t.Select(i => i.increment).ToList()))

@@ -92,13 +92,13 @@ public class ArbitrageProcessor : OutputProcessor<VoidDef, ArbitrageDefFactory>
                 .Where(i => i.Branch == PipelineBranchType.Progress)
                 .ToImmutableArray();
 
-            var rs = flattenedTree[conflict]
+            var reward = flattenedTree[conflict]
                 .Where(i => i.Branch == PipelineBranchType.Reward)
                 .ToImmutableArray();
             
             progress
                 .ForAll(i => @in.Calculation.Increments.ForProgress.Decline(i.Item1, "arbitrage"));
-            rs
+            reward
                 .ForAll(i => @in.Calculation.Increments.ForReward.Decline(i.Item1, "arbitrage"));
         }
     }

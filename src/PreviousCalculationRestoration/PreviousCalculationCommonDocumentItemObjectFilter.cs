@@ -33,7 +33,7 @@ namespace Platform.Campaigns.Processing.PreviousCalculationRestoration
 			var documentEntries = @in.Calculation.Groups
 				.Where(g => g.Units.Any(u => Singleton<TDefFactory>.Instance.Verify(u.SourceObject)))
 				.SelectMany(g => g.Units, (g, u) => (g, u))
-				.Select(gu => (GetPosition(Singleton<TDefFactory>.Instance.Construct(gu.u.SourceObject)), gu.u, gu.g, true, gu.g.Branch))
+				.Select(gu => (Position: GetPosition(Singleton<TDefFactory>.Instance.Construct(gu.u.SourceObject)), gu.u, gu.g, IsCurrent: true, gu.g.Branch))
 				.ToImmutableArray();
 
 			// Only previous units of this filter's object kind are constructed.
@@ -42,25 +42,25 @@ namespace Platform.Campaigns.Processing.PreviousCalculationRestoration
 				.EnumerateAllUnitGroups()
 				.SelectMany(g => g.Units, (g, u) => (g, u))
 				.Where(gu => Singleton<TDefFactory>.Instance.Verify(gu.u.SourceObject))
-				.Select(gu => (gu, Singleton<TDefFactory>.Instance.Construct(gu.u.SourceObject)))
-				.Where(gu => SelectRelevant(gu.Item2, @in))
-				.Select(gu => (GetPosition(gu.Item2), gu.gu.u, gu.gu.g, false, gu.gu.g.Branch))
+				.Select(gu => (gu, def: Singleton<TDefFactory>.Instance.Construct(gu.u.SourceObject)))
+				.Where(gu => SelectRelevant(gu.def, @in))
+				.Select(gu => (Position: GetPosition(gu.def), gu.gu.u, gu.gu.g, IsCurrent: false, gu.gu.g.Branch))
 				.ToImmutableArray();
 
 			//это подлежит удалению (а также проверке, что положительных и неположительных записей одинаковое количество)
 			var remainingEntries = Enumerable
 				.Concat(documentEntries, decrementalEntries)
-				.GroupBy(g => (g.Item1, g.Item5));
+				.GroupBy(g => (g.Position, g.Branch));
 
 			foreach (var entryGroup in remainingEntries)
 			{
-				var positiveCount = entryGroup.Count(g => g.Item4);
-				var negativeCount = entryGroup.Count(g => !g.Item4);
+				var positiveCount = entryGroup.Count(g => g.IsCurrent);
+				var negativeCount = entryGroup.Count(g => !g.IsCurrent);
 				// Removal is capped by the smaller side: three current and one earlier entry in a
 				// key remove one current group.
 				var removeCount = int.Min(negativeCount, positiveCount);
 
-				foreach (var entries in entryGroup.Where(g => g.Item4))
+				foreach (var entry in entryGroup.Where(g => g.IsCurrent))
 				{
 					if (removeCount == 0)
 					{
@@ -69,7 +69,7 @@ namespace Platform.Campaigns.Processing.PreviousCalculationRestoration
 
 					// A group with several matching units appears once per unit, so it can be
 					// counted several times and removal may repeat on an already removed group.
-					@in.Calculation.Groups.Remove(entries.Item3);
+					@in.Calculation.Groups.Remove(entry.g);
 					removeCount--;
 				}
 			}

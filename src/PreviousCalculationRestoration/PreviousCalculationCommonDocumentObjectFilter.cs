@@ -32,7 +32,7 @@ namespace Platform.Campaigns.Processing.PreviousCalculationRestoration
 			//берем только те что есть в документе
 			var documentEntries = @in.Calculation.Groups
 				.Where(g => g.Units.Any(u => Singleton<TDefFactory>.Instance.Verify(u.SourceObject)))
-				.Select(g => (g, g.Branch, true))
+				.Select(g => (g, g.Branch, IsCurrent: true))
 				.ToImmutableArray();
 
 			// An earlier group counts when any of its units verifies and passes SelectRelevant;
@@ -42,7 +42,7 @@ namespace Platform.Campaigns.Processing.PreviousCalculationRestoration
 				.EnumerateAllUnitGroups()
 				.Where(g => g.Units.Any(u => Singleton<TDefFactory>.Instance.Verify(u.SourceObject)
 					&& SelectRelevant(Singleton<TDefFactory>.Instance.Construct(u.SourceObject), @in)))
-				.Select(g => (g, g.Branch, false))
+				.Select(g => (g, g.Branch, IsCurrent: false))
 				.ToImmutableArray();
 
 			//это подлежит удалению (а также проверке, что положительных и неположительных записей одинаковое количество)
@@ -52,13 +52,13 @@ namespace Platform.Campaigns.Processing.PreviousCalculationRestoration
 
 			foreach (var entryGroup in remainingEntries)
 			{
-				var positiveCount = entryGroup.Count(g => g.Item3);
-				var negativeCount = entryGroup.Count(g => !g.Item3);
+				var positiveCount = entryGroup.Count(g => g.IsCurrent);
+				var negativeCount = entryGroup.Count(g => !g.IsCurrent);
 				// With two current and five earlier groups on one branch, only two current groups
 				// are removed; surplus earlier groups remove nothing.
 				var removeCount = int.Min(negativeCount, positiveCount);
 
-				foreach (var entries in entryGroup.Where(g => g.Item3))
+				foreach (var entry in entryGroup.Where(g => g.IsCurrent))
 				{
 					if (removeCount == 0)
 					{
@@ -67,7 +67,7 @@ namespace Platform.Campaigns.Processing.PreviousCalculationRestoration
 
 					// Current groups are removed in their original order, so the earliest matching
 					// groups are dropped first.
-					@in.Calculation.Groups.Remove(entries.Item1);
+					@in.Calculation.Groups.Remove(entry.g);
 					removeCount--;
 				}
 			}

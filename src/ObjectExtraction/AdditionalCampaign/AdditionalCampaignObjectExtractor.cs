@@ -45,24 +45,24 @@ public class AdditionalCampaignObjectExtractor
         while (true)
         {
             var units = new List<CalculationUnit>();
-            foreach (var additionalCompaign in Def.CampaignGroups)
+            foreach (var additionalCampaign in Def.CampaignGroups)
             {
                 // A campaign group is satisfied only if every criteria group's campaign has at
                 // least the TriggerCounts of all its criteria groups in unused rewards left.
                 // Validity is checked before anything is popped, so a group never takes rewards
                 // partially.
-                var isValid = additionalCompaign.CriteriaGroups.All(criteriaGroup =>
+                var isValid = additionalCampaign.CriteriaGroups.All(criteriaGroup =>
                     campaignsToRewards.ContainsKey(criteriaGroup.CampaignCode) &&
-                    campaignsToRewards[criteriaGroup.CampaignCode].Item1.Count >= additionalCompaign.CriteriaGroups
+                    campaignsToRewards[criteriaGroup.CampaignCode].Item1.Count >= additionalCampaign.CriteriaGroups
                         .Where(x => x.CampaignCode == criteriaGroup.CampaignCode).Sum(x => x.TriggerCount));
 
                 // All() is true for an empty list, so the count check keeps a group with no
                 // criteria from making a unit on every pass, which would never end the loop.
-                if (isValid && additionalCompaign.CriteriaGroups.Count != 0)
+                if (isValid && additionalCampaign.CriteriaGroups.Count != 0)
                 {
                     var rewards = new List<(string, CashbackDef)>();
                     var positions = new List<PossiblePositions>();
-                    foreach (var criteriaGroup in additionalCompaign.CriteriaGroups)
+                    foreach (var criteriaGroup in additionalCampaign.CriteriaGroups)
                     {
                         (Stack<CashbackDef> trackRewards, PossiblePositions possiblePositions) =
                             campaignsToRewards[criteriaGroup.CampaignCode];
@@ -81,7 +81,7 @@ public class AdditionalCampaignObjectExtractor
                     units.Add(new CalculationUnit(
                         decimal.One,
                         rewards.Sum(x => x.Item2.Amount),
-                        additionalCompaign.IsAccountable,
+                        additionalCampaign.IsAccountable,
                         additionalCampaignDefFactory.Deconstruct(new AdditionalCampaignDef
                         {
                             DocumentId = @in.Document.Id,
@@ -209,7 +209,7 @@ public class AdditionalCampaignObjectExtractor
         // Duplicates are removed later, when positions are merged per campaign and per unit.
         var receiptItemPositionsFilter = receiptItemPositions.Select(o => o.Item3);
         
-        var receiptitemAndUndocitem = receiptItemPositionsFilter.Concat(positions).ToArray();
+        var allPositions = receiptItemPositionsFilter.Concat(positions).ToArray();
         
         // A block can be reached through more than one source object, so blocks are deduplicated
         // by id to keep each reward from being counted twice.
@@ -222,7 +222,7 @@ public class AdditionalCampaignObjectExtractor
             .ConstructAllOfType<CashbackDef, CashbackDefFactory>()
             .ToImmutableArray();
 
-        return new TrackInfo(isReceiptObject, receiptitemAndUndocitem, rewards);
+        return new TrackInfo(isReceiptObject, allPositions, rewards);
     }
 
     private record TrackInfo(bool IsReceiptObject, IReadOnlyCollection<uint> Positions,

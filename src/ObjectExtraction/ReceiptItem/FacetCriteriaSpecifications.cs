@@ -16,30 +16,30 @@ public static class FacetCriteriaSpecifications
 	public static CalculationUnitGroup DequeueFirstSatisfiableGroupOrDefault(this IList<ReceiptDocumentItem> items, IReadOnlyCollection<CampaignFacetGroup> facetGroups, PipelineBranchType branch, string campaignCode, ReceiptItemDefFactory defFactory, ReceiptDocument document)
 	{
 		var notFound = true;
-		var filtered = new List<CalculationUnit>();
-		var mutedItems = new List<ReceiptDocumentItem>(items);
-		var selected = new List<ReceiptDocumentItem>();
+		var units = new List<CalculationUnit>();
+		var workingItems = new List<ReceiptDocumentItem>(items);
+		var foundItems = new List<ReceiptDocumentItem>();
 		
 		foreach (var facetGroup in facetGroups)
 		{
-			var firstOrDefault = mutedItems.FirstSatisfiableOrDefault(campaignCode, facetGroup);
-			notFound = firstOrDefault is null;
+			var foundItem = workingItems.FirstSatisfiableOrDefault(campaignCode, facetGroup);
+			notFound = foundItem is null;
 			
 			if (notFound)
 			{
 				break;
 			}
 			
-			mutedItems.Remove(firstOrDefault);
-			selected.Add(firstOrDefault);
+			workingItems.Remove(foundItem);
+			foundItems.Add(foundItem);
 
-			filtered.Add(new CalculationUnit(firstOrDefault.Quantity, firstOrDefault.Price, facetGroup.IsAccountable, defFactory.Deconstruct(new ReceiptItemDef
+			units.Add(new CalculationUnit(foundItem.Quantity, foundItem.Price, facetGroup.IsAccountable, defFactory.Deconstruct(new ReceiptItemDef
 			{
 				ReceiptId = document.Id,
-				Position = firstOrDefault.Position,
-				PaymentType = firstOrDefault.PaymentType,
-				SerialNumber = firstOrDefault.SerialNumber,
-				Gtin = firstOrDefault.Gtin
+				Position = foundItem.Position,
+				PaymentType = foundItem.PaymentType,
+				SerialNumber = foundItem.SerialNumber,
+				Gtin = foundItem.Gtin
 			})));
 		}
 		
@@ -48,9 +48,9 @@ public static class FacetCriteriaSpecifications
 			return null;
 		}
 		
-		foreach (var selectedItem in selected)
+		foreach (var foundItem in foundItems)
 		{
-			items.Remove(selectedItem);
+			items.Remove(foundItem);
 		}
 		
 		var type = CalculationUnitGroupType.QuantitativeHomogeneous;
@@ -60,7 +60,7 @@ public static class FacetCriteriaSpecifications
 			type = CalculationUnitGroupType.QuantitativeHeterogeneous;
 		}
 		
-		return new CalculationUnitGroup(filtered, branch, type);
+		return new CalculationUnitGroup(units, branch, type);
 	}
 	
 	public static ReceiptDocumentItem FirstSatisfiableOrDefault(this IEnumerable<ReceiptDocumentItem> items, string campaignCode, CampaignFacetGroup facetCriteria)

@@ -9,7 +9,7 @@ public class SameAsOtherObjectExtractor : ObjectExtractor<
 {
     public override void Process(Context.Context @in)
     {
-        var units = @in.Calculation
+        var groups = @in.Calculation
             .Groups
             .Where(g => g.Branch != Def.Branch)
             .Select(g =>
@@ -23,6 +23,6 @@ public class SameAsOtherObjectExtractor : ObjectExtractor<
                     type: g.Type))
             .ToImmutableArray();
         
-        @in.Calculation.Groups.AddRange(units);
+        @in.Calculation.Groups.AddRange(groups);
     }
 }

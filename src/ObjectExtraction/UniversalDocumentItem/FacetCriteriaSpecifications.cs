@@ -32,12 +32,12 @@ public static class FacetCriteriaSpecifications
 
             workingItems.Remove(foundItem!);
             foundItems.Add(foundItem!);
-            var calcContext = Singleton<UniversalDocumentItemDefFactory>.Instance.Deconstruct(new UniversalDocumentItemDef
+            var sourceObject = Singleton<UniversalDocumentItemDefFactory>.Instance.Deconstruct(new UniversalDocumentItemDef
             {
                 DocumentId = document.Id,
                 Position = foundItem!.Position
             });
-            units.Add(new CalculationUnit(foundItem.Quantity, foundItem.Price, facetCriteria.IsAccountable, calcContext));
+            units.Add(new CalculationUnit(foundItem.Quantity, foundItem.Price, facetCriteria.IsAccountable, sourceObject));
         }
 
         if (!isFailed)

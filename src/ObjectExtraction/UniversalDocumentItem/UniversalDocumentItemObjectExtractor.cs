@@ -32,7 +32,7 @@ public class UniversalDocumentItemObjectExtractor : ObjectExtractor<UniversalDoc
                 })
         );
 
-        var units = new List<CalculationUnitGroup>();
+        var groups = new List<CalculationUnitGroup>();
         while (FacetCriteriaSpecifications.DequeueFirstSatisfiableGroupOrDefault(
                    items: items, 
                    facetGroups: Def.FacetGroups, 
@@ -41,12 +41,12 @@ public class UniversalDocumentItemObjectExtractor : ObjectExtractor<UniversalDoc
                    document: document
                ) is {} group)
         {
-            units.Add(group);
+            groups.Add(group);
         }
 
-        foreach (var unit in units)
+        foreach (var group in groups)
         {
-            @in.Calculation.Groups.Add(unit);
+            @in.Calculation.Groups.Add(group);
         }
     }
 }

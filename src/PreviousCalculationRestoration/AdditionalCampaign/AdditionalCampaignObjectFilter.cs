@@ -30,7 +30,7 @@ public sealed class AdditionalCampaignObjectFilter : IPreviousCalculationObjectF
             @in.Calculation.Groups.Where(g => g.Units.Any(u => AdditionalCampaignDefFactory.Instance.Verify(u.SourceObject)))
                 .SelectMany(g => g.Units, (g, u) => (g, u))
                 .Select(gu => (
-                    AdditionalCampaignDefFactory.Instance.Construct(gu.u.SourceObject).RewardSources.Select(x => x.Cashback.Id).ToArray(),
+                    RewardIds: AdditionalCampaignDefFactory.Instance.Construct(gu.u.SourceObject).RewardSources.Select(x => x.Cashback.Id).ToArray(),
                     gu.g,
                     gu.g.Branch))
                 .ToImmutableArray();
@@ -66,7 +66,7 @@ public sealed class AdditionalCampaignObjectFilter : IPreviousCalculationObjectF
             // A match needs the same cashback ids in the same order and the same branch. For
             // example, [A,B] does not match [B,A].
             var found = previousCalculationUnits
-                .FirstOrDefault(x => x.RewardIds.SequenceEqual(calculationUnit.Item1) && x.Branch == calculationUnit.Item3);
+                .FirstOrDefault(x => x.RewardIds.SequenceEqual(calculationUnit.RewardIds) && x.Branch == calculationUnit.Branch);
 
             if (found is not null)
             {

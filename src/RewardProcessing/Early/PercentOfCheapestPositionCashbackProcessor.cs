@@ -17,20 +17,20 @@ namespace Platform.Campaigns.Processing.RewardProcessing.Early
         PercentOfCheapestPositionCashbackProcessor : SyncEarlyRewardProcessor<PercentOfCheapestPositionCashbackDef,
             PercentOfCheapestPositionCashbackDefFactory> {
         public override void Process(Context.Context @in) {
-            foreach (var d in @in.Calculation.Tracks) {
+            foreach (var track in @in.Calculation.Tracks) {
                 // Eligible blocks have reward increments, no rewards yet, and at least one spec of
                 // this type.
-                var pseudoBlock = d.Blocks
+                var eligibleBlocks = track.Blocks
                     .Where(b => b.ForRewardIncrements.Any() && !b.Rewards.Any())
                     .Select(b => (b, b.RewardSpecs.ConstructAllOfType<PercentOfCheapestPositionCashbackDef, PercentOfCheapestPositionCashbackDefFactory>()))
                     .Where(b => b.Item2.Any())
                     .ToImmutableArray();
                 
-                if(!pseudoBlock.Any())
+                if(!eligibleBlocks.Any())
                     continue;
 
                 // Sums increment values per accountable unit; null units are skipped.
-                var tiers = pseudoBlock
+                var tiers = eligibleBlocks
                     .Select(b => b.Item1.ForRewardIncrements)
                     .Flatten()
                     .SelectMany(inc => from unit in inc.Group.Units where unit != null where unit.IsAccountable select (inc, unit))
@@ -43,7 +43,7 @@ namespace Platform.Campaigns.Processing.RewardProcessing.Early
 
                 // The spec of the block with the highest stage index wins; Single throws if that
                 // block holds several specs of this type.
-                var specDef = pseudoBlock
+                var specDef = eligibleBlocks
                     .MaxBy(x => x.Item1.CampaignStageIndex)
                     .Item2
                     .Single();
@@ -52,22 +52,22 @@ namespace Platform.Campaigns.Processing.RewardProcessing.Early
                 // Percent 0.1 gives 20.
                 decimal rewardBase = tiers.MinBy(x => x.Item1.Amount).Item2 * specDef.Percent;
 
-                long rewardUsedBase = d.Blocks.Select(tb => tb.Rewards).Flatten()
+                long rewardUsedBase = track.Blocks.Select(tb => tb.Rewards).Flatten()
                     .ConstructAllOfType<CashbackDef, CashbackDefFactory>()
                     .Where(cb => cb.Currency == specDef.Currency)
                     .Sum(cb => cb.Amount);
                 
                 // Clamped at zero so prior cashback above the base never yields a negative reward.
                 decimal budget = Math.Max(rewardBase - rewardUsedBase, decimal.Zero);
-                int addCount = pseudoBlock.Length;
+                int addCount = eligibleBlocks.Length;
                 // Integer split with the remainder rounded; e.g. budget 10 over 3 blocks gives 3,
                 // 3 and 4.
                 long baseAdd = (long)(budget / addCount),
                     oddAdd = (long)Math.Round(budget % addCount, 0);
                 
-                var last = pseudoBlock.Last();
+                var last = eligibleBlocks.Last();
 
-                foreach(var block in pseudoBlock) {
+                foreach(var block in eligibleBlocks) {
                     long add = baseAdd;
                     // Only the last block takes the remainder.
                     if (block.Equals(last))
