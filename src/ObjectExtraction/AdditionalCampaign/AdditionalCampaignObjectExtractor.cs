@@ -156,27 +156,23 @@ public class AdditionalCampaignObjectExtractor
             .Select(g => (SourceObject: g.Key, Blocks: g.Select(t => t.Block).ToArray()))
             .ToArray();
 
-        IEnumerable<(TrackBlockDef[], Guid)> receiptQuery = [];
         var receiptDefQuery = groups.Where(o => Singleton<ReceiptDefFactory>.Instance.Verify(o.SourceObject))
             .Select(o => new { o.Blocks, DefId = Singleton<ReceiptDefFactory>.Instance.Construct(o.SourceObject).Id });
-        receiptQuery = receiptQuery.Concat(receiptDefQuery.Select(o => (o.Blocks, o.DefId)));
+        IEnumerable<(TrackBlockDef[], Guid)> receiptQuery = receiptDefQuery.Select(o => (o.Blocks, o.DefId));
 
-        IEnumerable<(TrackBlockDef[], Guid)> universalDocumentQuery = [];
         var universalDocumentDefQuery = groups.Where(o => Singleton<UniversalDocumentDefFactory>.Instance.Verify(o.SourceObject))
             .Select(o => new { o.Blocks, DefId = Singleton<UniversalDocumentDefFactory>.Instance.Construct(o.SourceObject).Id });
-        universalDocumentQuery = universalDocumentQuery.Concat(universalDocumentDefQuery.Select(o => (o.Blocks, o.DefId)));
+        IEnumerable<(TrackBlockDef[], Guid)> universalDocumentQuery = universalDocumentDefQuery.Select(o => (o.Blocks, o.DefId));
 
         receiptQuery = receiptQuery.Where(o => o.Item2 == document.Id);
         universalDocumentQuery = universalDocumentQuery.Where(o => o.Item2 == document.Id);
 
-        IEnumerable<(TrackBlockDef[], Guid, uint)> items = [];
-        
         var receiptItemDefFilterByPositionQuery = groups.Where(o => Singleton<ReceiptItemDefFactory>.Instance.Verify(o.SourceObject))
             .Select(o => new { o.Blocks, ReceiptItemDef = Singleton<ReceiptItemDefFactory>.Instance.Construct(o.SourceObject)})
             .Select(o => new { o.Blocks, o.ReceiptItemDef.ReceiptId, o.ReceiptItemDef.Position });
         
-        items = items.Concat(receiptItemDefFilterByPositionQuery
-            .Select(o => ( o.Blocks, o.ReceiptId, o.Position)));
+        IEnumerable<(TrackBlockDef[], Guid, uint)> items = receiptItemDefFilterByPositionQuery
+            .Select(o => ( o.Blocks, o.ReceiptId, o.Position));
         items = items.Where(o => o.Item2 == document.Id);
         
         var universalDocumentItemDefFilterByPositionQuery = groups.Where(o => Singleton<UniversalDocumentItemDefFactory>.Instance.Verify(o.SourceObject))
