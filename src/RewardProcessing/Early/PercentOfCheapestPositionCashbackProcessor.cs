@@ -34,7 +34,7 @@ namespace Platform.Campaigns.Processing.RewardProcessing.Early
                     .Select(b => b.Item1.ForRewardIncrements)
                     .Flatten()
                     .SelectMany(inc => from unit in inc.Group.Units where unit != null where unit.IsAccountable select (inc, unit))
-                    .GroupBy(x => x.unit, x => x.Item1)
+                    .GroupBy(x => x.unit, x => x.inc)
                     .Select(unit => (unit.Key!, unit.Sum(inc => inc.Value)))
                     .ToImmutableArray();
                 
