@@ -81,7 +81,6 @@ public class ReceiptCampaignSeeder : ICampaignSeeder
         var campaignsSort = new LinkedList<string>();
 
         var parentMap = new Dictionary<string, string?>();
-        var sortMap = new Dictionary<string, List<string>>();
 
         foreach (var campaign in campaigns)
         {
@@ -105,22 +104,11 @@ public class ReceiptCampaignSeeder : ICampaignSeeder
         foreach (var kv in parentMap)
         {
             var campaignCode = kv.Key;
-            // Null parents are mapped to the empty string so roots are grouped in sortMap under
-            // that one key.
+            // Null parents are mapped to the empty string, which marks a root.
             var campaignParent = kv.Value ?? string.Empty;
             if (campaignParent == "")
             {
                 root.Add(campaignCode);
-            }
-
-            if (sortMap.ContainsKey(campaignParent))
-            {
-                sortMap[campaignParent].Add(campaignCode);
-            }
-            else
-            {
-                var newChildrenList = new List<string> { campaignCode };
-                sortMap[campaignParent] = newChildrenList;
             }
         }
 
@@ -133,7 +121,7 @@ public class ReceiptCampaignSeeder : ICampaignSeeder
 
         foreach (var r in root)
         {
-            CreateTree(r, sortMap, campaignsSort, [], campaigns);
+            CreateTree(r, campaignsSort, [], campaigns);
         }
 
         // Reversing the pre-order walk puts leaves first, e.g. A references B gives walk [A, B]
@@ -141,17 +129,19 @@ public class ReceiptCampaignSeeder : ICampaignSeeder
         return campaignsSort.ToArray().Reverse().ToArray();
     }
 
-    private void CreateTree(string campaign, Dictionary<string, List<string>> sortMap,
+    private void CreateTree(string campaign,
         LinkedList<string> campaignsSort,
         HashSet<string> allChildrenChain,
         ICollection<CampaignNode> campaigns)
     {
+        // Codes with no node of their own have no children.
+        var children = campaigns.FirstOrDefault(x => x.Code == campaign)?.Children ?? [];
+
         // The chain holds the campaigns on the path from the root to this one; a child already on
         // it closes a loop, which is logged here and not walked again below.
         if (allChildrenChain.Count > 0)
         {
-            var intersectedCampaign = campaigns.FirstOrDefault(x => x.Code == campaign)?.Children
-                .FirstOrDefault(allChildrenChain.Contains);
+            var intersectedCampaign = children.FirstOrDefault(allChildrenChain.Contains);
             if (intersectedCampaign != null)
             {
                 _logger.LogWarning($"Loop {campaign} to {intersectedCampaign}");
@@ -165,11 +155,11 @@ public class ReceiptCampaignSeeder : ICampaignSeeder
         allChildrenChain.Add(campaign);
 
         // Codes with no children of their own end the recursion here.
-        foreach (var child in campaigns.FirstOrDefault(x => x.Code == campaign)?.Children ?? [])
+        foreach (var child in children)
         {
             if (!allChildrenChain.Contains(child))
             {
-                CreateTree(child, sortMap, campaignsSort, allChildrenChain, campaigns);
+                CreateTree(child, campaignsSort, allChildrenChain, campaigns);
             }
         }
 
